@@ -1,4 +1,3 @@
-using FFXIV_ACT_Plugin.Logfile;
 using System;
 
 namespace FFXIV_ACT_Plugin.Memory {

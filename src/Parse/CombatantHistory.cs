@@ -4,11 +4,9 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Linq;
 using Advanced_Combat_Tracker;
-using FFXIV_ACT_Plugin.Common;
-using FFXIV_ACT_Plugin.Common.Models;
 using FFXIV_ACT_Plugin.Parse;
 using FFXIV_ACT_Plugin.Resources;
-using FFXIV_ACT_Plugin.Resources.Abilities;
+using static FFXIV_ACT_Plugin.Resources.Abilities;
 
 namespace FFXIV_ACT_Plugin.Parse
 {
@@ -443,7 +441,7 @@ namespace FFXIV_ACT_Plugin.Parse
                                     newPotency += effect.effect.amount;
                                 else if (effect.effect.type == EffectType.ReplacePotency)
                                     newPotency = effect.effect.amount;
-                                else if (swingtype == SwingTypeEnum.Ability && effect.effect.type == EffectType.DamageMultiplier && ((effect.effect.limitto_damagetype == DamageType.None || Instance.GetDamageTypeForSkill(skill, actor) == effect.effect.limitto_damagetype || (skill != null && skill.damage != null && effect.effect.limitto_damagetype == DamageType.Physical && (Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Blunt || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Piercing || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Slashing || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Physical)) || (proc != null && proc.damagetype == effect.effect.limitto_damagetype))))
+                                else if (swingtype == SwingTypeEnum.Ability && effect.effect.type == EffectType.DamageMultiplier && ((effect.effect.limitto_damagetype == DamageType.Unknown || Instance.GetDamageTypeForSkill(skill, actor) == effect.effect.limitto_damagetype || (skill != null && skill.damage != null && effect.effect.limitto_damagetype == DamageType.Physical && (Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Blunt || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Piercing || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Slashing || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Physical)) || (proc != null && proc.damagetype == effect.effect.limitto_damagetype))))
                                 {
                                     // Buff 117 gives a flat 1.1 unless the actor has job 22 at
                                     // level 44 or above, where its listed amount times stacks is
@@ -454,11 +452,11 @@ namespace FFXIV_ACT_Plugin.Parse
                                     else
                                         finalMult *= (Decimal)1 + effect.effect.amount * effect.buffstacks / 100;
                                 }
-                                else if (swingtype == SwingTypeEnum.Ability && effect.effect.type == EffectType.DamageReceiveMultiplier && ((effect.effect.limitto_damagetype == DamageType.None || Instance.GetDamageTypeForSkill(skill, actor) == effect.effect.limitto_damagetype || (skill != null && skill.damage != null && effect.effect.limitto_damagetype == DamageType.Physical && (Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Blunt || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Piercing || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Slashing || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Physical)) || (proc != null && proc.damagetype == effect.effect.limitto_damagetype))))
+                                else if (swingtype == SwingTypeEnum.Ability && effect.effect.type == EffectType.DamageReceiveMultiplier && ((effect.effect.limitto_damagetype == DamageType.Unknown || Instance.GetDamageTypeForSkill(skill, actor) == effect.effect.limitto_damagetype || (skill != null && skill.damage != null && effect.effect.limitto_damagetype == DamageType.Physical && (Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Blunt || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Piercing || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Slashing || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Physical)) || (proc != null && proc.damagetype == effect.effect.limitto_damagetype))))
                                 {
                                     finalMult *= (Decimal)1 + effect.effect.amount * effect.buffstacks / 100;
                                 }
-                                else if (swingtype == SwingTypeEnum.Ability && effect.effect.type == EffectType.ResistanceMultiplier && ((effect.effect.limitto_damagetype == DamageType.None || Instance.GetDamageTypeForSkill(skill, actor) == effect.effect.limitto_damagetype || (skill != null && skill.damage != null && effect.effect.limitto_damagetype == DamageType.Physical && (Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Blunt || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Piercing || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Slashing || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Physical)) || (proc != null && proc.damagetype == effect.effect.limitto_damagetype))))
+                                else if (swingtype == SwingTypeEnum.Ability && effect.effect.type == EffectType.ResistanceMultiplier && ((effect.effect.limitto_damagetype == DamageType.Unknown || Instance.GetDamageTypeForSkill(skill, actor) == effect.effect.limitto_damagetype || (skill != null && skill.damage != null && effect.effect.limitto_damagetype == DamageType.Physical && (Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Blunt || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Piercing || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Slashing || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Physical)) || (proc != null && proc.damagetype == effect.effect.limitto_damagetype))))
                                 {
                                     // Only the first matching resistance effect is applied, so two
                                     // resistance buffs on one target do not compound.

@@ -2,17 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using FFXIV_ACT_Plugin.Common;
-using FFXIV_ACT_Plugin.Common.Models;
-using FFXIV_ACT_Plugin.Log;
-using FFXIV_ACT_Plugin.Logfile;
 using FFXIV_ACT_Plugin.Memory;
 using FFXIV_ACT_Plugin.Resources;
-using FFXIV_ACT_Plugin.SubsystemBase;
 
 namespace FFXIV_ACT_Plugin.Parse;
 
-public class LogParseBuff : SubsystemBase.SubsystemBase
+public class LogParseBuff : SubsystemBase
 {
     private ParseSettings _settings;
 

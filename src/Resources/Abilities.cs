@@ -153,11 +153,9 @@ namespace FFXIV_ACT_Plugin.Resources
             }
 
             // Picks the patch whose start date lies after startDate: with keys sorted newest first
-            // and filtered to later dates, First() returns the latest such entry, not the earliest
-            // one after startDate. If startDate is at or past every key, First() throws
-            // InvalidOperationException, which escapes Initialize because this line sits outside
-            // the try block.
-            PatchData patchData = _PatchNumbers.OrderByDescending(x => x.Key).Where(x => x.Key > startDate).First().Value;
+            // and filtered to later dates, the latest such entry is taken, not the earliest one
+            // after startDate. If startDate is at or past every key, the newest patch is taken.
+            PatchData patchData = _PatchNumbers.OrderByDescending(x => x.Key).Where(x => x.Key > startDate).DefaultIfEmpty(_PatchNumbers.OrderByDescending(x => x.Key).First()).First().Value;
 
             Assembly asm = typeof(FFXIV_ACT_Plugin).Module.Assembly;
             if (asm == null)
