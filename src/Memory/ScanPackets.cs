@@ -187,6 +187,13 @@ namespace FFXIV_ACT_Plugin.Memory
                     }
                     catch
                     {
+                        // A socket that could not start listening is released, so Uninitialize
+                        // does not shut down a socket that never connected.
+                        if (state.socket != null)
+                        {
+                            state.socket.Close();
+                            state.socket = null;
+                        }
                         // Link-local 169.254 addresses often cannot be captured, so their failure
                         // is not logged as an error.
                         if (!state.ip_address.StartsWith("169.254"))

@@ -42,11 +42,12 @@ namespace FFXIV_ACT_Plugin.Parse
             // the end of the method.
             if (_settings == null || _settings.LanguageID != settings.LanguageID)
             {
-                Abilities.Instance.Initialize(_plugin, settings.LanguageID, DateTime.Today);
                 LogRegex.ChangeLanguage(settings.LanguageID);
                 ZoneList.Instance.Initialize(_plugin, settings.LanguageID);
                 SkillList.Instance.Initialize(_plugin, settings.LanguageID);
                 BuffList.Instance.Initialize(_plugin, settings.LanguageID);
+                // Abilities takes its names from the lists, so it loads after them.
+                Abilities.Instance.Initialize(_plugin, settings.LanguageID, DateTime.Today);
             }
 
             if (settings.BuffHistory == null)
@@ -382,7 +383,7 @@ namespace FFXIV_ACT_Plugin.Parse
                     break;
 
                 case MessageType.PlayerStats:
-                    if (data == null || data.Length < 17)
+                    if (data == null || data.Length < 18)
                     {
                         break;
                     }

@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Advanced_Combat_Tracker;
+using FFXIV_ACT_Plugin.Memory;
+using Xunit;
+
+namespace FFXIV_ACT_Plugin.Tests
+{
+    public class StartTests
+    {
+        internal static void WaitFor(Func<bool> condition, int milliseconds = 5000)
+        {
+            var deadline = DateTime.Now.AddMilliseconds(milliseconds);
+            while (!condition() && DateTime.Now < deadline)
+            {
+                Thread.Sleep(20);
+            }
+        }
+
+        [Fact]
+        public void LogOutputCreatesTheDayFileAndWritesTheVersionLine()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ffxiv-logoutput-" + Guid.NewGuid().ToString("N"));
+            var form = new FormActMain();
+            ActGlobals.oFormActMain = form;
+            var output = new LogOutput();
+            try
+            {
+                output.Initialize(new FFXIV_ACT_Plugin(), new MemoryScanSettings { LogFileFolder = folder });
+
+                string file = Path.Combine(folder, "Network_" + DateTime.Today.ToString("yyyyMMdd") + ".log");
+                Assert.Equal(file, form.LogFilePath);
+                WaitFor(() => new FileInfo(file).Length > 0);
+                string first = File.ReadLines(file).First();
+                Assert.Matches(@"^253\|[^|]+\|FFXIV PLUGIN VERSION: [^|]+\|[0-9a-f]{32}$", first);
+                Assert.True(DateTime.TryParse(first.Split('|')[1], out _));
+            }
+            finally
+            {
+                output.Uninitialize();
+                form.CloseLog();
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void InitPluginJoinsTheLogFileTheParserAndTheHost()
+        {
+            using (var host = new Host())
+            {
+                string file = Path.Combine(host.Folder, "FFXIVLogs", "Network_" + DateTime.Today.ToString("yyyyMMdd") + ".log");
+                Assert.Equal(file, host.Form.LogFilePath);
+                Assert.True(File.Exists(file));
+
+                // the version line comes back through the host's reader into the parser
+                StartTests.WaitFor(() => host.Form.ShownLines.Any(x => x.EndsWith("] FD:")));
+                Assert.Contains(host.Form.ShownLines, x => Regex.IsMatch(x, @"^\[\d\d:\d\d:\d\d\.\d{3}\] FD:$"));
+
+                Assert.EndsWith("] 01:Changed Zone to New Gridania.", host.Line("01|" + Host.Time + "|84|New Gridania|0123456789abcdef0123456789abcdef"));
+                Assert.Equal("New Gridania", host.Form.CurrentZone);
+                Assert.Empty(host.Problems.Where(x => x.Contains("ERROR")));
+
+                host.Plugin.DeInitPlugin();
+                Assert.Equal("01|" + Host.Time + "|84|New Gridania", host.Line("01|" + Host.Time + "|84|New Gridania"));
+                host.Plugin.InitPlugin(host.Page, host.Status);
+            }
+        }
+
+        [Fact]
+        public void SettingsChangesReachTheirHandlers()
+        {
+            using (var host = new Host())
+            {
+                host.Set("LanguageID", 2); // German
+                Assert.EndsWith("Changed Zone to Neu-Gridania.", host.Line("01|" + Host.Time + "|84|"));
+
+                host.Set("DisableNetworkScan", true);
+                Assert.True(host.Plugin.LogParse.Settings.DisableNetworkScan);
+                Assert.EndsWith("Memory_" + DateTime.Today.ToString("yyyyMMdd") + ".log", host.Form.LogFilePath);
+            }
+        }
+    }
+}
