@@ -705,9 +705,9 @@ namespace FFXIV_ACT_Plugin.Memory
             int offset = (this._config.ClientMode == FFXIVClientMode.FFXIV_64) ? (376 + 1300) : (376 + 956);
 
             int unixTimestamp = ReadMemory.Instance.ReadInt32(IntPtr.Add(BaseAddress, offset));
-            // A timestamp at or above Memory.MaxDate yields DateTime.MinValue, and callers log
-            // that value as the event time.
-            if (unixTimestamp >= (int)Memory.MaxDate && unixTimestamp != 0)
+            // A zero timestamp, or one at or above Memory.MaxDate, yields DateTime.MinValue, and
+            // callers log that value as the event time.
+            if (unixTimestamp >= (int)Memory.MaxDate || unixTimestamp == 0)
             {
                 return fallback;
             }

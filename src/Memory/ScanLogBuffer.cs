@@ -73,6 +73,7 @@ namespace FFXIV_ACT_Plugin.Memory
                     {
                         lastLogPtr = IntPtr.Zero;
                         lastLogLenPtr = IntPtr.Zero;
+                        lastPid = config.Process.Id;
                     }
                     
                     // find addresses
@@ -116,7 +117,7 @@ namespace FFXIV_ACT_Plugin.Memory
                         // this means there was something in unread Len data, but the log was reset
 
                         // so process this
-                        if (lastLogPtr != IntPtr.Zero && lastLogPtr != IntPtr.Zero)
+                        if (lastLogPtr != IntPtr.Zero && lastLogLenPtr != IntPtr.Zero)
                         {
                             for (Int32 i = LogLenArrayCount; i < 1000; i++)
                             {
@@ -133,7 +134,7 @@ namespace FFXIV_ACT_Plugin.Memory
                                 Int32 len = LogLenArray[i] - (i == 0 ? 0 : LogLenArray[i - 1]);
                                 if (len != 0)
                                 {
-                                    byte[] logBuffer = ReadMemory.Instance.ReadBytes(IntPtr.Add(ptr_ChatLogStart, i == 0 ? 0 : LogLenArray[i - 1]), len);
+                                    byte[] logBuffer = ReadMemory.Instance.ReadBytes(IntPtr.Add(lastLogPtr, i == 0 ? 0 : LogLenArray[i - 1]), len);
                                     config.LogOutput.LogChatMessage(logBuffer);
                                 }
                             }

@@ -118,7 +118,7 @@ public class LogParseBuff : SubsystemBase
                 // updated or added.
                 if (buffForCombatant.Count > 1)
                 {
-                    _plugin.LogProblematicCombatLog("[" + buffForCombatant.Count + "] buffs for [" + entry.skillname + "] + from Actor [" + entry.actor + "]  on Target [" + entry.Target + "].");
+                    _plugin.LogProblematicCombatLog("[" + buffForCombatant.Count + "] buffs for [" + entry.skillname + "] + from Actor [" + entry.actor + "]  on Target [" + entry.target + "].");
                     return;
                 }
 
