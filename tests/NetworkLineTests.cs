@@ -71,5 +71,24 @@ namespace FFXIV_ACT_Plugin.Tests
                 Assert.Equal(("Alice Archer", "Striking Dummy", ACTWrapper.Dnum_Death), (death.Attacker, death.Victim, death.Damage));
             }
         }
+
+        [Fact]
+        public void LearnedPotencyWeighsTheDoTShares()
+        {
+            using (var host = new Host())
+            {
+                host.Set("ParsePotency", true);
+                host.Swings(Combatants());
+                host.Swings(
+                    Ability("21", 1, Wren, "Wren Healer", 121, "Aero", Dummy, "Striking Dummy", 0x3, 600u << 16),     // 30 potency: 20 a point
+                    Ability("21", 2, Bob, "Bob Lancer", 88, "Chaos Thrust", Dummy, "Striking Dummy", 0x3, 1000u << 16),  // 100 potency: 10 a point
+                    NetworkBuff("26", 3, 143, "Aero", "18.00", Wren, "Wren Healer", Dummy, "Striking Dummy"),
+                    NetworkBuff("26", 3, 118, "Chaos Thrust", "30.00", Bob, "Bob Lancer", Dummy, "Striking Dummy"));
+
+                // Aero's 30 potency a tick x 20 against Chaos Thrust's 35 x 10
+                var shares = host.Swings(Line("24", 6, "40000001", "Striking Dummy", "DoT", "3B6", "0"));
+                Assert.Equal(new[] { ("Wren Healer", 600L), ("Bob Lancer", 350L) }, shares.Select(x => (x.Attacker, (long)x.Damage)));
+            }
+        }
     }
 }
