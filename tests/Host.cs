@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Advanced_Combat_Tracker;
 using Xunit;
@@ -53,8 +54,17 @@ namespace FFXIV_ACT_Plugin.Tests
         /// <summary>Gives a line to the host and returns it as the host shows it.</summary>
         public string Line(string line)
         {
+            // The host's reader thread shows the plug-in's own log lines too: keep this call's.
+            string shown = null;
+            Thread caller = Thread.CurrentThread;
+            LogLineEventDelegate capture = (isImport, logInfo) =>
+            {
+                if (Thread.CurrentThread == caller) shown = logInfo.logLine;
+            };
+            Form.BeforeLogLineRead += capture;
             Form.ParseRawLogLine(false, DateTime.Now, line);
-            return Form.ShownLines.Last();
+            Form.BeforeLogLineRead -= capture;
+            return shown;
         }
 
         /// <summary>Gives each line to the host; returns the swings they added.</summary>

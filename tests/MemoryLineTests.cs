@@ -60,8 +60,9 @@ namespace FFXIV_ACT_Plugin.Tests
                     Incoming(2, "Mira Scholar", "Striking Dummy", 164, Mira, 0));  // Bio, 40 potency a tick
                 string tick = Line("07", 3, "0", "0", "0", "40000001", "Striking Dummy", "700", "0", "0", "0", "0", "0", "900000", "1000000");
 
-                var shares = host.Swings(tick);
-                Assert.EndsWith("] 07:DoT tick on Striking Dummy for 700 damage.", host.Form.ShownLines.Last());
+                int before = host.Form.EncounterSwings.Count;
+                Assert.EndsWith("] 07:DoT tick on Striking Dummy for 700 damage.", host.Line(tick));
+                var shares = host.Form.EncounterSwings.Skip(before).ToList();
                 Assert.Equal(new[] { ("Wren Healer", "Aero", 300L), ("Mira Scholar", "Bio", 400L) }, shares.Select(x => (x.Attacker, x.AttackType, (long)x.Damage)));
                 Assert.All(shares, x => Assert.Equal((int)SwingTypeEnum.DoT, x.SwingType));
 
