@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Advanced_Combat_Tracker;
 
@@ -28,14 +29,18 @@ namespace Example
             var plugin = new FFXIV_ACT_Plugin.FFXIV_ACT_Plugin();
             plugin.InitPlugin(pluginPage, status);
 
+            // The import runs beside the UI thread, which the plug-in marshals its problem list onto.
             form.Shown += (sender, e) =>
             {
                 if (args.Length > 0)
                 {
-                    foreach (string line in File.ReadLines(args[0]))
+                    new Thread(() =>
                     {
-                        form.ParseRawLogLine(true, form.GetDateTimeFromLog(line), line);
-                    }
+                        foreach (string line in File.ReadLines(args[0]))
+                        {
+                            form.ParseRawLogLine(true, form.GetDateTimeFromLog(line), line);
+                        }
+                    }) { IsBackground = true }.Start();
                 }
             };
             form.FormClosing += (sender, e) => plugin.DeInitPlugin();

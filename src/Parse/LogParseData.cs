@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using FFXIV_ACT_Plugin.Memory;
 using FFXIV_ACT_Plugin.Resources;
 
@@ -217,7 +218,11 @@ namespace FFXIV_ACT_Plugin.Parse
             if (entry.buff != null)
             {
                 entry.skill = Abilities.Instance.GetAbilityByBuffId(entry.buff.id);
-                entry.buffstacks = (int)Hex(data[9]);
+                // The extra field is the stack count only for a buff with a stacking effect.
+                if (entry.buff.effects.Any(x => x.isstacked))
+                {
+                    entry.buffstacks = (int)Hex(data[9]);
+                }
             }
             if (data.Length > 10 && int.TryParse(data[10], out int targetMaxHP))
             {
