@@ -80,7 +80,20 @@ namespace FFXIV_ACT_Plugin.Tests
 
         public IEnumerable<string> Problems
         {
-            get { return Plugin.ProblemList.Items.Cast<string>().ToList(); }
+            get
+            {
+                // the host's reader thread may add a line while this one reads
+                for (int attempt = 0; ; attempt++)
+                {
+                    try
+                    {
+                        return Plugin.ProblemList.Items.Cast<string>().ToList();
+                    }
+                    catch (InvalidOperationException) when (attempt < 5)
+                    {
+                    }
+                }
+            }
         }
 
         public void Dispose()

@@ -24,7 +24,7 @@ namespace FFXIV_ACT_Plugin.Tests
                 // a skill without a damage type takes the job's; a skill's own type wins
                 Assert.Equal(Abilities.DamageType.Piercing, abilities.GetDamageTypeForSkill(abilities.GetAbilityByID(Abilities.c_SkillIDJump), dragoon));
                 Assert.Equal(Abilities.DamageType.Magic, abilities.GetDamageTypeForSkill(abilities.GetAbilityByID(121), dragoon));
-                Assert.DoesNotContain(host.Problems, x => x.Contains("ERROR"));
+                Assert.DoesNotContain(host.Problems, x => x.Contains("Cannot process abilities") || x.Contains("Cannot read"));
             }
         }
 

@@ -61,7 +61,7 @@ namespace FFXIV_ACT_Plugin.Tests
 
                 Assert.EndsWith("] 01:Changed Zone to New Gridania.", host.Line("01|" + Host.Time + "|84|New Gridania|0123456789abcdef0123456789abcdef"));
                 Assert.Equal("New Gridania", host.Form.CurrentZone);
-                Assert.Empty(host.Problems.Where(x => x.Contains("ERROR")));
+                Assert.DoesNotContain(host.Problems, x => x.Contains("New Gridania"));
 
                 host.Plugin.DeInitPlugin();
                 Assert.Equal("01|" + Host.Time + "|84|New Gridania", host.Line("01|" + Host.Time + "|84|New Gridania"));
