@@ -102,11 +102,6 @@ namespace FFXIV_ACT_Plugin.Parse
             BuffEntry buff = dot.Buff;
             var entry = new LogEntry
             {
-                Logline = tick.Logline,
-                Timestamp = tick.Timestamp,
-                TimeInterval = tick.TimeInterval,
-                IsImport = tick.IsImport,
-                ZoneID = tick.ZoneID,
                 swingtype = tick.swingtype,
                 amount = share,
                 SkillID = buff.BuffID,
@@ -120,6 +115,7 @@ namespace FFXIV_ACT_Plugin.Parse
                 target = tick.Target == null ? tick.target : null,
                 DamageType = tick.swingtype.ToString(),
             };
+            entry.CopyLine(tick);
             _plugin.ProcessLogEntry(entry);
         }
 

@@ -73,6 +73,16 @@ namespace FFXIV_ACT_Plugin.Parse
             get { return _target ?? (Target != null ? Target.name : null); }
             set { _target = value; }
         }
+
+        /// <summary>Takes the text, time, sorter, import flag and zone of the log line another entry came from.</summary>
+        public void CopyLine(LogEntry line)
+        {
+            Logline = line.Logline;
+            Timestamp = line.Timestamp;
+            TimeInterval = line.TimeInterval;
+            IsImport = line.IsImport;
+            ZoneID = line.ZoneID;
+        }
     }
 
     public class BuffEntry : LogEntry

@@ -188,15 +188,11 @@ namespace FFXIV_ACT_Plugin.Parse
             }
             var entry = new BuffEntry
             {
-                Logline = original.Logline,
-                Timestamp = original.Timestamp,
-                TimeInterval = original.TimeInterval,
-                IsImport = original.IsImport,
-                ZoneID = original.ZoneID,
                 Source = BuffEntry.BuffSource.Network,
                 swingtype = SwingTypeEnum.Buff,
                 amount = ACTWrapper.Dnum_Unknown,
             };
+            entry.CopyLine(original);
             entry.BuffID = (int)Hex(data[2]);
             entry.buff = Abilities.Instance.GetBuffById(entry.BuffID);
             entry.skillname = (BuffList.Instance.GetBuffNameByID(entry.BuffID) is string name && name.Length > 0 ? name : data[3]).ToLower();

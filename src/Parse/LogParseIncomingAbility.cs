@@ -83,12 +83,8 @@ namespace FFXIV_ACT_Plugin.Parse
                 {
                     if (buff.proc != null && (buff.proc.triggertype == Abilities.TriggerType.DoT || buff.proc.triggertype == Abilities.TriggerType.HoT))
                     {
-                        _settings.DoTSimulator.PrepareDoTBuff(new BuffEntry
+                        var dot = new BuffEntry
                         {
-                            Timestamp = entry.Timestamp,
-                            TimeInterval = entry.TimeInterval,
-                            IsImport = entry.IsImport,
-                            ZoneID = entry.ZoneID,
                             Source = BuffEntry.BuffSource.Memory,
                             BuffID = buff.id,
                             buff = buff,
@@ -101,7 +97,9 @@ namespace FFXIV_ACT_Plugin.Parse
                             TargetID = entry.TargetID,
                             Target = entry.Target,
                             target = entry.Target == null ? entry.target : null,
-                        });
+                        };
+                        dot.CopyLine(entry);
+                        _settings.DoTSimulator.PrepareDoTBuff(dot);
                     }
                 }
             }
