@@ -245,6 +245,7 @@ namespace FFXIV_ACT_Plugin.Memory
                 }
             }
 
+            WinPcapWrapper.DataReceived -= new EventHandler<WinPcapWrapper.DataReceivedEventArgs>(WinPcapWrapper_DataReceived);
             WinPcapWrapper.StopAllCapture();
 
             _config = null;
@@ -1824,7 +1825,11 @@ namespace FFXIV_ACT_Plugin.Memory
                 }
             }
 
+            // The firewall is checked once, when the first game connection is found.
+            bool firstConnection = !_FFXIVConnectionList.Any() && tmp != null && tmp.Any();
             _FFXIVConnectionList = tmp;
+            if (firstConnection)
+                ValidateNetworkAccess();
 
             //Remove ignored connections that are older than 30 seconds.
             List<FFXIVConnection> expiredConnections = new List<FFXIVConnection>();

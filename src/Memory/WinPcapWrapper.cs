@@ -16,7 +16,6 @@ namespace FFXIV_ACT_Plugin.Memory
         public struct Device
         {
             public string Name;
-            public string Description;
             public List<string> Addresses;
             public ScanPackets.IFStateObject State;
         }
@@ -62,7 +61,7 @@ namespace FFXIV_ACT_Plugin.Memory
                 for (IntPtr next = allDevices; next != IntPtr.Zero;)
                 {
                     var pcapIf = (pcap_if)Marshal.PtrToStructure(next, typeof(pcap_if));
-                    var device = new Device { Name = pcapIf.name, Description = pcapIf.description, Addresses = new List<string>() };
+                    var device = new Device { Name = pcapIf.name, Addresses = new List<string>() };
                     for (IntPtr addr = pcapIf.addresses; addr != IntPtr.Zero;)
                     {
                         var pcapAddr = (pcap_addr)Marshal.PtrToStructure(addr, typeof(pcap_addr));
@@ -150,7 +149,14 @@ namespace FFXIV_ACT_Plugin.Memory
                 {
                     continue;
                 }
-                byte[] ipData = new byte[length - headerLength];
+                // Frames under the Ethernet minimum carry padding after the IP packet, so the
+                // data ends at the IPv4 total length (header bytes 2-3).
+                int ipLength = length - headerLength;
+                if (ipLength >= 4)
+                {
+                    ipLength = Math.Min(ipLength, (packet[headerLength + 2] << 8) | packet[headerLength + 3]);
+                }
+                byte[] ipData = new byte[ipLength];
                 Array.Copy(packet, headerLength, ipData, 0, ipData.Length);
 
                 try
@@ -211,22 +217,22 @@ namespace FFXIV_ACT_Plugin.Memory
             public IntPtr dstaddr;
         }
 
-        [DllImport("wpcap.dll", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
         private static extern int pcap_findalldevs(ref IntPtr alldevs, StringBuilder errbuf);
 
-        [DllImport("wpcap.dll")]
+        [DllImport("wpcap.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern void pcap_freealldevs(IntPtr alldevs);
 
-        [DllImport("wpcap.dll", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
         private static extern IntPtr pcap_open_live(string device, int snaplen, int promisc, int to_ms, StringBuilder errbuf);
 
-        [DllImport("wpcap.dll")]
+        [DllImport("wpcap.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int pcap_next_ex(IntPtr p, ref IntPtr pkt_header, ref IntPtr pkt_data);
 
-        [DllImport("wpcap.dll")]
+        [DllImport("wpcap.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int pcap_datalink(IntPtr p);
 
-        [DllImport("wpcap.dll")]
+        [DllImport("wpcap.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern void pcap_close(IntPtr p);
     }
 }
