@@ -14,8 +14,6 @@ namespace FFXIV_ACT_Plugin
 	/// </summary>
 	public class FFXIV_ACT_Plugin : IActPluginV1
 	{
-		private const int c_MaxProblemLines = 1000;
-
 		private LogParse _logParse;
 		private Memory.Memory _memory;
 		private Overlay _overlay;
@@ -129,14 +127,7 @@ namespace FFXIV_ACT_Plugin
 				{
 					return;
 				}
-				list.UIThread(() =>
-				{
-					list.Items.Add(line);
-					while (list.Items.Count > c_MaxProblemLines)
-					{
-						list.Items.RemoveAt(0);
-					}
-				});
+				list.UIThread(() => list.Items.Add(line));
 			}
 			catch (Exception)
 			{

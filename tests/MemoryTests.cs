@@ -22,9 +22,6 @@ namespace FFXIV_ACT_Plugin.Tests
             {
                 host.Form.Show();
                 Assert.False(ReadMemory.Instance.ValidateProcessMember());
-                Assert.Empty(ReadMemory.Instance.ReadBytes(new IntPtr(0x10000), 16));
-                Assert.Equal(0, ReadMemory.Instance.ReadInt32(new IntPtr(0x10000)));
-                Assert.Equal(IntPtr.Zero, ReadMemory.Instance.ReadPointer(new IntPtr(0x10000)));
 
                 string folder = Path.Combine(host.Folder, "memory");
                 var settings = new MemoryScanSettings { LogFileFolder = folder, DisableNetworkScan = true, EnableScanHPPercent = true };

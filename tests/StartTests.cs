@@ -21,32 +21,6 @@ namespace FFXIV_ACT_Plugin.Tests
         }
 
         [Fact]
-        public void LogOutputCreatesTheDayFileAndWritesTheVersionLine()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "ffxiv-logoutput-" + Guid.NewGuid().ToString("N"));
-            var form = new FormActMain();
-            ActGlobals.oFormActMain = form;
-            var output = new LogOutput();
-            try
-            {
-                output.Initialize(new FFXIV_ACT_Plugin(), new MemoryScanSettings { LogFileFolder = folder });
-
-                string file = Path.Combine(folder, "Network_" + DateTime.Today.ToString("yyyyMMdd") + ".log");
-                Assert.Equal(file, form.LogFilePath);
-                WaitFor(() => new FileInfo(file).Length > 0);
-                string first = File.ReadLines(file).First();
-                Assert.Matches(@"^253\|[^|]+\|FFXIV PLUGIN VERSION: [^|]+\|[0-9a-f]{32}$", first);
-                Assert.True(DateTime.TryParse(first.Split('|')[1], out _));
-            }
-            finally
-            {
-                output.Uninitialize();
-                form.CloseLog();
-                Directory.Delete(folder, true);
-            }
-        }
-
-        [Fact]
         public void InitPluginJoinsTheLogFileTheParserAndTheHost()
         {
             using (var host = new Host())
@@ -54,6 +28,8 @@ namespace FFXIV_ACT_Plugin.Tests
                 string file = Path.Combine(host.Folder, "FFXIVLogs", "Network_" + DateTime.Today.ToString("yyyyMMdd") + ".log");
                 Assert.Equal(file, host.Form.LogFilePath);
                 Assert.True(File.Exists(file));
+                StartTests.WaitFor(() => new FileInfo(file).Length > 0);
+                Assert.Matches(@"^253\|[^|]+\|FFXIV PLUGIN VERSION: [^|]+\|[0-9a-f]{32}$", File.ReadLines(file).First());
 
                 // the version line comes back through the host's reader into the parser
                 StartTests.WaitFor(() => host.Form.ShownLines.Any(x => x.EndsWith("] FD:")));

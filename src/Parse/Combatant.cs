@@ -38,18 +38,6 @@ namespace FFXIV_ACT_Plugin.Parse
             _critBuffSum[kind] += critRateBuff;
         }
 
-        /// <summary>The share of critical hits (0 to 1), less the share the buffs gave.</summary>
-        public decimal GetCriticalRate(bool isHeal)
-        {
-            int kind = isHeal ? 1 : 0;
-            if (_hits[kind] == 0)
-            {
-                return 0;
-            }
-            decimal rate = ((decimal)_criticalHits[kind] - _critBuffSum[kind] / 100) / _hits[kind];
-            return rate < 0 ? 0 : rate;
-        }
-
         public void UpdateBasePotency(bool isClericStanceUp, bool isHeal, bool isCritical, decimal multiplier, DateTime timestamp, FFXIV_ACT_Plugin plugin)
         {
             int kind = isHeal ? 1 : 0;

@@ -64,8 +64,13 @@ namespace Advanced_Combat_Tracker
         public bool InCombat { get; private set; }
         public DirectoryInfo AppDataFolder { get; set; }
 
-        /// <summary>The lines as the subscribers left them, in the order they were shown.</summary>
-        public List<string> ShownLines { get; } = new List<string>();
+        private readonly List<string> _shownLines = new List<string>();
+
+        /// <summary>A copy of the lines as the subscribers left them, in the order they were shown.</summary>
+        public List<string> ShownLines
+        {
+            get { lock (_lock) return new List<string>(_shownLines); }
+        }
 
         /// <summary>The swings of the current encounter.</summary>
         public List<MasterSwing> EncounterSwings { get; } = new List<MasterSwing>();
@@ -88,8 +93,9 @@ namespace Advanced_Combat_Tracker
         {
             CloseLog();
             string path = LogFilePath;
+            long start = new FileInfo(path).Length;
             _stopReading = false;
-            _reader = new Thread(() => ReadLog(path)) { IsBackground = true, Name = "ACT log reader" };
+            _reader = new Thread(() => ReadLog(path, start)) { IsBackground = true, Name = "ACT log reader" };
             _reader.Start();
         }
 
@@ -100,11 +106,11 @@ namespace Advanced_Combat_Tracker
             _reader = null;
         }
 
-        private void ReadLog(string path)
+        private void ReadLog(string path, long start)
         {
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
-                stream.Seek(0, SeekOrigin.End);
+                stream.Seek(start, SeekOrigin.Begin);
                 var pending = new StringBuilder();
                 var buffer = new byte[8192];
                 while (!_stopReading)
@@ -142,7 +148,7 @@ namespace Advanced_Combat_Tracker
             {
                 var args = new LogLineEventArgs(LogLine);
                 BeforeLogLineRead?.Invoke(isImport, args);
-                ShownLines.Add(args.logLine);
+                _shownLines.Add(args.logLine);
                 Console.WriteLine(args.logLine);
             }
         }
