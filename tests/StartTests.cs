@@ -3,8 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Advanced_Combat_Tracker;
-using FFXIV_ACT_Plugin.Memory;
 using Xunit;
 
 namespace FFXIV_ACT_Plugin.Tests
