@@ -94,14 +94,17 @@ namespace FFXIV_ACT_Plugin.Tests
                 // with the combat log disabled only codes 0x38 and 0x39 are written
                 output.LogChatMessage(Chat(now, 0x2a9, ":Alice:hits"));
                 output.LogChatMessage(Chat(now, 0x38, ":Alice:echo"));
-                List<string> lines = Written(settings.LogFileName, 5);
+                // the buff's duration is written with a point on a machine with a decimal comma
+                StartTests.WithCulture("de-DE", () => output.LogMemoryBuffEvent(MessageType.AddBuff, DateTime.Now, 0x82, "Alice Archer", 0x10000001, "Alice Archer", 0x10000001, 2.5f, 0, 50000));
+                List<string> lines = Written(settings.LogFileName, 6);
                 output.Uninitialize();
 
                 Assert.Equal(new[] { "11", "0", "" }, lines[0].Split('|').Where((x, i) => i != 1));
                 Assert.EndsWith("|2|10000001|10000002", lines[1]);
                 Assert.EndsWith("|10000001|Alice Archer|17|32|c350|2710|10000009", lines[2]);
                 Assert.EndsWith("|0038|Alice|echo", lines[3]);
-                Assert.Equal(4, lines.Count);
+                Assert.EndsWith("|82|10000001|Alice Archer|10000001|Alice Archer|2.50|0|50000", lines[4]);
+                Assert.Equal(5, lines.Count);
             }
         }
 

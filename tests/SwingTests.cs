@@ -114,6 +114,11 @@ namespace FFXIV_ACT_Plugin.Tests
                 Assert.Equal(1, Found(9, 2));
                 Assert.Equal(0, Found(22, 0));
                 Assert.Equal(1, Found(22, 2));
+
+                // the duration's point is read the same on a machine with a decimal comma
+                StartTests.WithCulture("de-DE", () => host.Line(Buff("05", 30, 0x82, Alice, "Alice Archer", Alice, "Alice Archer", "2.50", 50000)));
+                Assert.Equal(1, Found(32, 0));
+                Assert.Equal(0, Found(33, 0));
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.IO;
 using System.Linq;
@@ -178,7 +179,7 @@ namespace FFXIV_ACT_Plugin.Memory
                 Actor + '|' + 
                 Convert.ToString(TargetID, 16) + '|' + 
                 Target + '|' + 
-                Timer.ToString("F") + '|' +
+                Timer.ToString("F", CultureInfo.InvariantCulture) + '|' +
                 Convert.ToString(Unknown1, 16) + '|' +
                 Convert.ToString(TargetMaxHP);
 

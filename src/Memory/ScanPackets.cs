@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Net.Sockets;
@@ -845,7 +846,7 @@ namespace FFXIV_ACT_Plugin.Memory
                         {
                             fields = unknownBuff.BuffID.ToString("X2").ToLower() + "|";
                             fields += StringHelper.ToProperCase(BuffList.Instance.GetBuffNameByID(unknownBuff.BuffID)) + "|";
-                            fields += unknownBuff.Duration.ToString("0.00") + "|";
+                            fields += unknownBuff.Duration.ToString("0.00", CultureInfo.InvariantCulture) + "|";
                             fields += unknownBuff.ActorID.ToString("X4") + "|";
                             if (_Combatants.ContainsKey(unknownBuff.ActorID))
                                 fields += StringHelper.ToProperCase(_Combatants[unknownBuff.ActorID].Name);
@@ -1348,7 +1349,7 @@ namespace FFXIV_ACT_Plugin.Memory
 
                             fields = buffID.ToString("X2").ToLower() + "|";
                             fields += StringHelper.ToProperCase(BuffList.Instance.GetBuffNameByID(buffID)) + "|";
-                            fields += buffDuration.ToString("0.00") + "|";
+                            fields += buffDuration.ToString("0.00", CultureInfo.InvariantCulture) + "|";
 
                             lock (_CombatantLock)
                             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using FFXIV_ACT_Plugin.Memory;
@@ -98,7 +99,7 @@ public class LogParseBuff : SubsystemBase
         {
             // The duration field wins when it parses above zero, then the buff's listed duration,
             // then 9999 seconds for an effect with no known length.
-            if (double.TryParse(data[7], out var num) && num > 0.0)
+            if (double.TryParse(data[7], NumberStyles.Float, CultureInfo.InvariantCulture, out var num) && num > 0.0)
             {
                 entry.Duration = num;
             }
