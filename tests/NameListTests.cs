@@ -38,6 +38,7 @@ namespace FFXIV_ACT_Plugin.Tests
                 Assert.Equal("攻撃", SkillList.Instance.GetSkillNameByID(Abilities.c_SkillIDAttack));
                 Assert.Equal("ストンスキン", BuffList.Instance.GetBuffNameByID(Abilities.c_BuffIDStoneskin));
                 Assert.Equal("攻撃", Abilities.Instance.GetAbilityByID(Abilities.c_SkillIDAttack).name);
+                Assert.Equal("ストンスキン", Abilities.Instance.GetBuffById(Abilities.c_BuffIDStoneskin).name);
                 Assert.Equal("オートアタック", Abilities.Instance.AutoAttackSkillName);
                 // no translation known: the English name
                 Assert.Equal("adloquium", SkillList.Instance.GetSkillNameByID(Abilities.c_SkillIDAdloquium));

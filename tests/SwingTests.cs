@@ -96,6 +96,13 @@ namespace FFXIV_ACT_Plugin.Tests
                 Assert.Equal(137.8m, Potency(6));
                 // Blood for Blood has run out
                 Assert.Equal(106m, Potency(25));
+
+                // Kassatsu on a ninja marks its ninjutsu
+                const uint nia = 0x10000006;
+                host.Swings(
+                    Line("03", 30, "10000006", "Nia Ninja", "1E", "32", "C350", "2710", "0"),
+                    Buff("05", 31, Abilities.c_BuffIDKassatsu, nia, "Nia Ninja", nia, "Nia Ninja", "15.00", 50000));
+                Assert.True(history.IsKassatsuUp(history.GetCombatant(nia), System.DateTime.Parse(At(32)), 0x8da));
             }
         }
 

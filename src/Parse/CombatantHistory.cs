@@ -242,9 +242,9 @@ namespace FFXIV_ACT_Plugin.Parse
         public bool IsKassatsuUp(Combatant actor, DateTime timestamp, int SkillID)
         {
             bool IsKassatsuUp = false;
-            if ((actor != null) && (actor.jobid == 0x1d) && (new int[] { 0x8da, 0x8db, 0x8dc, 0x8df, 0x8de }.Contains(SkillID)))
+            if ((actor != null) && (actor.jobid == 0x1e) && (new int[] { 0x8da, 0x8db, 0x8dc, 0x8df, 0x8de }.Contains(SkillID)))
             {
-                if (_settings.BuffHistory.GetBuffForCombatant(actor.id, actor.id, timestamp, 145).Any())
+                if (_settings.BuffHistory.GetBuffForCombatant(actor.id, actor.id, timestamp, Abilities.c_BuffIDKassatsu).Any())
                     IsKassatsuUp = true;
             }
             return IsKassatsuUp;
@@ -308,7 +308,7 @@ namespace FFXIV_ACT_Plugin.Parse
             if ((entry.skill != null) && (entry.skill.damage != null) && (entry.skill.damage.potency > 0))
             {
                 // Skills 0x62 and 0x35 are left out of crit sampling, and so are Kassatsu-affected
-                // skills, which IsKassatsuUp checks for job 0x1d using buff 145.
+                // skills, which IsKassatsuUp checks for job 0x1e using the Kassatsu buff.
                 if ((entry.SkillID != 0x62) && (entry.SkillID != 0x35) && (!IsKassatsuUp(entry.Actor, entry.Timestamp, entry.SkillID)))
                 {
                     decimal CritRateBuff = _settings.BuffHistory.GetPlayerCritBuffPercent(entry.Timestamp, entry.ActorID);
@@ -725,7 +725,7 @@ namespace FFXIV_ACT_Plugin.Parse
                 // German endings are trimmed, for example "...ten" to "...te" and "nen "/"ene "
                 // forms, to reach a single stored spelling.
                 if (name.EndsWith("ten"))
-                    name = name.Substring(0, name.Length - 2);
+                    name = name.Substring(0, name.Length - 1);
                 if (name.Contains("nen "))
                     name = name.Replace("nen ", "n ");
                 if (name.Contains("ene "))

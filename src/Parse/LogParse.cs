@@ -262,7 +262,7 @@ namespace FFXIV_ACT_Plugin.Parse
                     break;
 
                 case MessageType.AddCombatant:
-                    if (data.Length < 7)
+                    if (data.Length < 8)
                     {
                         _plugin.LogProblematicCombatLog("Invalid log line: " + string.Join("|", data));
                         return;

@@ -108,7 +108,7 @@ namespace FFXIV_ACT_Plugin.Resources
         public const int c_BuffIDWildfire = 861;
 
         public const int c_BuffIDInternalRelease = 100;
-        public const int c_BuffIDKassatsu = 145;
+        public const int c_BuffIDKassatsu = 497;
 
         public const int c_BuffIDCleanerShot = 857;
 
@@ -208,9 +208,8 @@ namespace FFXIV_ACT_Plugin.Resources
                         }
                         foreach (Buff buff in kvp.Value.buffs)
                         {
-                            // This branch only runs for buff id 0, so buffs with a real id keep
-                            // the name given in the XML.
-                            if (buff.id == 0)
+                            // As with abilities, only buffs with a real id get a localized name.
+                            if (buff.id > 0)
                             {
                                 buff.name = BuffList.Instance.GetBuffNameByID(buff.id);
                             }
