@@ -515,9 +515,10 @@ namespace FFXIV_ACT_Plugin.Memory
                         }
                     }
                 }
-                // Stepping back by the pattern length lets a match that straddles two blocks be
-                // found whole in the next block. The address advances even when the read failed.
-                currentAddress = IntPtr.Add(currentAddress, bufferSize - patternBytes.Length);
+                // The next block starts just after the last start searched in this one, so a
+                // match whose pattern or operand straddles two blocks is found whole in the next
+                // block. The address advances even when the read failed.
+                currentAddress = IntPtr.Add(currentAddress, bufferSize - patternBytes.Length - offset - 3);
             }
             catch (Exception e)
             {

@@ -103,7 +103,7 @@ namespace FFXIV_ACT_Plugin.Memory {
 		/* FIELDS */
 
 		public static DateTime Date1970 = DateTime.MinValue.AddYears(1969);
-		public static int MaxDate = Convert.ToInt32((DateTime.Today.AddYears(10) - Memory.Date1970).TotalSeconds);
+		public static int MaxDate = Convert.ToInt32(Math.Min(Int32.MaxValue, (DateTime.Today.AddYears(10) - Memory.Date1970).TotalSeconds));
 
 		internal MemoryScanSettings _config;
 

@@ -146,13 +146,14 @@ namespace FFXIV_ACT_Plugin.Memory
                         IncomingAbility current = CurrentIncomingAbilities[i];
 
                         // An ability counts as new only if the previous scan had no entry with the
-                        // same actor, skill and damage. Identical hits seen in consecutive scans
-                        // are therefore logged once.
+                        // same actor, skill, damage and sequence id. The same hit seen in
+                        // consecutive scans is therefore logged once.
                         for (int n = 0; n < LastIncomingAbilities.Count; n++)
                         {
                             if (current.actorid == LastIncomingAbilities[n].actorid &&
                                 current.skillid == LastIncomingAbilities[n].skillid &&
-                                current.damage == LastIncomingAbilities[n].damage)
+                                current.damage == LastIncomingAbilities[n].damage &&
+                                current.sequenceid == LastIncomingAbilities[n].sequenceid)
                             {
                                 battleindex = n;
                                 break;
@@ -185,10 +186,11 @@ namespace FFXIV_ACT_Plugin.Memory
 
                         for (int n = 0; n < LastOutgoingAbilities.Count; n++)
                         {
-                            // Outgoing entries are matched on actor, target and skill only.
+                            // Outgoing entries are matched on actor, target, skill and sequence id.
                             if (current.ActorID == LastOutgoingAbilities[n].ActorID &&
                                 current.TargetID == LastOutgoingAbilities[n].TargetID &&
-                                current.SkillID == LastOutgoingAbilities[n].SkillID)
+                                current.SkillID == LastOutgoingAbilities[n].SkillID &&
+                                current.sequenceid == LastOutgoingAbilities[n].sequenceid)
                             {
                                 battleindex = n;
                                 break;

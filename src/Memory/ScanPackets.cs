@@ -1658,6 +1658,7 @@ namespace FFXIV_ACT_Plugin.Memory
                         ActorID = System.BitConverter.ToUInt32(buffer, currentPos + 40);
                         var markerType = System.BitConverter.ToInt32(buffer, currentPos + 36);
 
+                        lock (_MarkerLock)
                         if (TargetID != 0 && ActorID != 0)
                         {
                             var marker = _Markers.SingleOrDefault(x => x.MarkerType == NetworkMarker.MarkerTypeEnum.Target && x.Marker == markerType);
