@@ -78,12 +78,12 @@ namespace FFXIV_ACT_Plugin.Overlays
 
         public void UpdateOverlayData(OverlaySettings.OverlayType type, OverlayData.Combatant data)
         {
-            if (!_Overlays.ContainsKey(type))
+            if (!_Overlays.TryGetValue(type, out Form form))
             {
                 return;
             }
 
-            OverlayUnit overlay = _Overlays[type] as OverlayUnit;
+            OverlayUnit overlay = form as OverlayUnit;
             if (overlay != null)
             {
                 // This is called from the polling thread, so the update is marshalled onto the

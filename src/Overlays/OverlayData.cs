@@ -179,7 +179,7 @@ namespace FFXIV_ACT_Plugin.Overlays
                 byte[] buffer = ReadMemory.Instance.ReadBytes(IntPtr.Add(pointer, 48), 32);
 
                 ret.name = Encoding.UTF8.GetString(buffer);
-                if (ret.name.IndexOf('\0') > 0)
+                if (ret.name.IndexOf('\0') >= 0)
                 {
                     ret.name = ret.name.Substring(0, ret.name.IndexOf('\0'));
                 }
