@@ -51,9 +51,12 @@ namespace FFXIV_ACT_Plugin.Tests
                 Assert.EndsWith("] 01:Changed Zone to New Gridania.", host.Line("01|" + Host.Time + "|84|New Gridania|0123456789abcdef0123456789abcdef"));
                 Assert.Equal("New Gridania", host.Form.CurrentZone);
                 Assert.DoesNotContain(host.Problems, x => x.Contains("New Gridania"));
-                // a combatant line without its max MP field is refused
+                // a combatant line without its max MP field is refused, and a stats line without
+                // its weapon damage passed over
                 host.Line("03|" + Host.Time + "|10000009|Short Line|17|32|C350");
                 Assert.Contains(host.Problems, x => x.Contains("Invalid log line: 03|"));
+                host.Line("12|" + Host.Time + "|" + string.Join("|", Enumerable.Repeat("0", 15)));
+                Assert.DoesNotContain(host.Problems, x => x.Contains("] 0C:"));
 
                 host.Plugin.DeInitPlugin();
                 Assert.Equal("01|" + Host.Time + "|84|New Gridania", host.Line("01|" + Host.Time + "|84|New Gridania"));
