@@ -9,8 +9,8 @@ namespace FFXIV_ACT_Plugin.Memory
     public class ScanCombatants:SubsystemBase
     {
         /// <summary>
-        /// This is the number of 12-byte effect slots per combatant. The read size in GetEffectList
-        /// (30 * 12 = 360 bytes) must be kept equal to this count times 12.
+        /// This is the number of 12-byte effect slots per combatant, which GetEffectList reads in
+        /// one call.
         /// </summary>
         const int c_MaxEffectCount = 30;
 
@@ -81,7 +81,7 @@ namespace FFXIV_ACT_Plugin.Memory
             // Polling waits until the main form is shown, checking every 100 ms.
             while (!ACTWrapper.IsMainFormVisible())
             {
-                System.Threading.Thread.Sleep(100);
+                Thread.Sleep(100);
             }
 
             string character_name = null;
@@ -93,14 +93,14 @@ namespace FFXIV_ACT_Plugin.Memory
             Player prev_player = null;
             while (!Abort)
             {
-                System.Threading.Thread.Sleep(100);
+                Thread.Sleep(100);
                 try
                 {
                     // When the game process is not available, the loop waits a further 100 ms and
                     // retries without touching any state.
                     if (!ReadMemory.Instance.ValidateProcessMember())
                     {
-                        System.Threading.Thread.Sleep(100);
+                        Thread.Sleep(100);
                         continue;
                     }
 
@@ -129,7 +129,7 @@ namespace FFXIV_ACT_Plugin.Memory
                             party_list = new List<uint>();
                             prev_player = null;
                             flying_text = new List<FlyingText>();
-                            System.Threading.Thread.Sleep(100);
+                            Thread.Sleep(100);
                             continue;
                         }
                     }
@@ -152,7 +152,7 @@ namespace FFXIV_ACT_Plugin.Memory
                         party_list = new List<uint>();
                         prev_player = null;
                         flying_text = new List<FlyingText>();
-                        System.Threading.Thread.Sleep(100);
+                        Thread.Sleep(100);
                         continue;
                     }
 
@@ -167,50 +167,50 @@ namespace FFXIV_ACT_Plugin.Memory
                     // Compare combatants with previous combatants list, log added combatants
                     for (int i = 0; i < combatants.Count; i++)
                     {
-                        int last_id = -1;
+                        int found_index = -1;
                         Combatant combatant = combatants[i];
                         for (int j = 0; j < this._Combatants.Count; j++)
                         {
                             if (this._Combatants[j].ID == combatant.ID)
                             {
                                 // already exists
-                                last_id = j;
+                                found_index = j;
                                 break;
                             }
                         }
                         // Membership is matched by ID only. Changes in name, HP or position do not
                         // log a new combatant.
-                        if (last_id < 0) this._config.LogOutput.LogCombatantEvent(MessageType.AddCombatant, server_time, combatant.ID, combatant.OwnerID, combatant.Name, combatant.Job, combatant.Level, combatant.MaxHP, combatant.MaxMP);
+                        if (found_index < 0) this._config.LogOutput.LogCombatantEvent(MessageType.AddCombatant, server_time, combatant.ID, combatant.OwnerID, combatant.Name, combatant.Job, combatant.Level, combatant.MaxHP, combatant.MaxMP);
                     }
 
                     // Compare combatants with previous combatants list, log removed combatants
                     for (int i = 0; i < this._Combatants.Count; i++)
                     {
-                        int last_id = -1;
+                        int found_index = -1;
                         Combatant combatant = this._Combatants[i];
                         for (int j = 0; j < combatants.Count; j++)
                         {
                             if (combatant.ID == combatants[j].ID)
                             {
                                 // already exists
-                                last_id = j;
+                                found_index = j;
                                 break;
                             }
                         }
-                        if (last_id < 0) this._config.LogOutput.LogCombatantEvent(MessageType.RemoveCombatant, server_time, combatant.ID, combatant.OwnerID, combatant.Name, combatant.Job, combatant.Level, combatant.MaxHP, combatant.MaxMP);
+                        if (found_index < 0) this._config.LogOutput.LogCombatantEvent(MessageType.RemoveCombatant, server_time, combatant.ID, combatant.OwnerID, combatant.Name, combatant.Job, combatant.Level, combatant.MaxHP, combatant.MaxMP);
                         else
                         {
                             // CHECK JOB CHANGED
-                            var oldcombatant = combatants[last_id];
-                            // Here combatant is the entry from the previous poll and oldcombatant
+                            var newcombatant = combatants[found_index];
+                            // Here combatant is the entry from the previous poll and newcombatant
                             // is the entry from this read. A job or level change is logged as a
                             // remove carrying the previous values, then an add carrying the
                             // current ones.
-                            if (oldcombatant.Job != combatant.Job || oldcombatant.Level != combatant.Level)
+                            if (newcombatant.Job != combatant.Job || newcombatant.Level != combatant.Level)
                             {
                                 // JOB CHANGED
                                 this._config.LogOutput.LogCombatantEvent(MessageType.RemoveCombatant, server_time, combatant.ID, combatant.OwnerID, combatant.Name, combatant.Job, combatant.Level, combatant.MaxHP, combatant.MaxMP);
-                                this._config.LogOutput.LogCombatantEvent(MessageType.AddCombatant, server_time, oldcombatant.ID, oldcombatant.OwnerID, oldcombatant.Name, oldcombatant.Job, oldcombatant.Level, oldcombatant.MaxHP, oldcombatant.MaxMP);
+                                this._config.LogOutput.LogCombatantEvent(MessageType.AddCombatant, server_time, newcombatant.ID, newcombatant.OwnerID, newcombatant.Name, newcombatant.Job, newcombatant.Level, newcombatant.MaxHP, newcombatant.MaxMP);
                             }
                         }
                     }
@@ -249,7 +249,7 @@ namespace FFXIV_ACT_Plugin.Memory
                         for (int i = 0; i < effects.Count; i++)
                         {
                             var effect = effects[i];
-                            int last_id = -1;
+                            int found_index = -1;
                             for (int j = 0; j < this._Effects.Count; j++)
                             {
                                 // There is no break, so if several stored effects share the same
@@ -259,18 +259,18 @@ namespace FFXIV_ACT_Plugin.Memory
                                     this._Effects[j].SkillID == effect.SkillID)
                                 {
                                     // already exists
-                                    last_id = j;
+                                    found_index = j;
                                 }
                             }
-                            if (last_id == -1)
+                            if (found_index == -1)
                             {
                                 // NEW
                                 this._config.LogOutput.LogMemoryBuffEvent(MessageType.AddBuff, server_time, effect.SkillID, effect.ActorName, effect.ActorID, effect.TargetName, effect.TargetID, effect.Timer, effect.Unknown1, effect.Target.MaxHP);
                             }
-                            else if (this._Effects[last_id].Timer + 1.9 < effect.Timer)
+                            else if (this._Effects[found_index].Timer + 1.9 < effect.Timer)
                             {
                                 // EXPIRED AND ASSIGNED
-                                this._config.LogOutput.LogMemoryBuffEvent(MessageType.RemoveBuff, server_time, this._Effects[last_id].SkillID, this._Effects[last_id].ActorName, this._Effects[last_id].ActorID, this._Effects[last_id].TargetName, this._Effects[last_id].TargetID, this._Effects[last_id].Timer, this._Effects[last_id].Unknown1, this._Effects[last_id].Target.MaxHP);
+                                this._config.LogOutput.LogMemoryBuffEvent(MessageType.RemoveBuff, server_time, this._Effects[found_index].SkillID, this._Effects[found_index].ActorName, this._Effects[found_index].ActorID, this._Effects[found_index].TargetName, this._Effects[found_index].TargetID, this._Effects[found_index].Timer, this._Effects[found_index].Unknown1, this._Effects[found_index].Target.MaxHP);
                                 this._config.LogOutput.LogMemoryBuffEvent(MessageType.AddBuff, server_time, effect.SkillID, effect.ActorName, effect.ActorID, effect.TargetName, effect.TargetID, effect.Timer, effect.Unknown1, effect.Target.MaxHP);
                             }
                         }
@@ -279,7 +279,7 @@ namespace FFXIV_ACT_Plugin.Memory
                         for (int i = 0; i < this._Effects.Count; i++)
                         {
                             var effect = this._Effects[i];
-                            int last_id = -1;
+                            int found_index = -1;
                             for (int j = 0; j < effects.Count; j++)
                             {
                                 if (effects[j].ActorID == effect.ActorID &&
@@ -287,10 +287,10 @@ namespace FFXIV_ACT_Plugin.Memory
                                     effects[j].SkillID == effect.SkillID)
                                 {
                                     // already exists
-                                    last_id = j;
+                                    found_index = j;
                                 }
                             }
-                            if (last_id == -1) this._config.LogOutput.LogMemoryBuffEvent(MessageType.RemoveBuff, server_time, effect.SkillID, effect.ActorName, effect.ActorID, effect.TargetName, effect.TargetID, effect.Timer, effect.Unknown1, effect.Target.MaxHP);
+                            if (found_index == -1) this._config.LogOutput.LogMemoryBuffEvent(MessageType.RemoveBuff, server_time, effect.SkillID, effect.ActorName, effect.ActorID, effect.TargetName, effect.TargetID, effect.Timer, effect.Unknown1, effect.Target.MaxHP);
                         }
                     }
 
@@ -312,7 +312,7 @@ namespace FFXIV_ACT_Plugin.Memory
 
                         for (int i = 0; i < newflying.Count; i++)
                         {
-                            int last_id = -1;
+                            int found_index = -1;
                             var flyingtext = newflying[i];
                             for (int j = 0; j < flying_text.Count; j++)
                             {
@@ -323,11 +323,11 @@ namespace FFXIV_ACT_Plugin.Memory
                                     flyingtext.ID == flying_text[j].ID)
                                 {
                                     // already exists
-                                    last_id = j;
+                                    found_index = j;
                                     break;
                                 }
                             }
-                            if (last_id == -1)
+                            if (found_index == -1)
                             {
                                 // Find target
                                 Combatant target = null;
@@ -405,25 +405,24 @@ namespace FFXIV_ACT_Plugin.Memory
 
         public Combatant GetCombatantByPtr(IntPtr CombatantPtr)
         {
-            IntPtr currentPtr = CombatantPtr;
             // Type
-            byte type = ReadMemory.Instance.ReadByte(IntPtr.Add(currentPtr, 140));
+            byte type = ReadMemory.Instance.ReadByte(IntPtr.Add(CombatantPtr, 140));
             // Any type other than 1 or 2 returns null, so those actors never reach the combatant
             // list or the log.
             if (type != 1 && type != 2) //1=player; 2=monster(ignore other types)
                 return null;
 
             Combatant newCharacter = new Combatant();
-            newCharacter.Pointer = currentPtr;
+            newCharacter.Pointer = CombatantPtr;
             newCharacter.type = type;
             // ID
-            newCharacter.ID = ReadMemory.Instance.ReadUInt32(IntPtr.Add(currentPtr, 116));
+            newCharacter.ID = ReadMemory.Instance.ReadUInt32(IntPtr.Add(CombatantPtr, 116));
             // ID 0 and 0xE0000000 are both rejected. The same 0xE0000000 value is mapped to 0 for
             // owner and actor IDs below.
             if (newCharacter.ID == 0 || newCharacter.ID == 0xE0000000) return null; //pass NPCs for now
 
             // Name
-            byte[] buffer = ReadMemory.Instance.ReadBytes(IntPtr.Add(currentPtr, 48), 64);
+            byte[] buffer = ReadMemory.Instance.ReadBytes(IntPtr.Add(CombatantPtr, 48), 64);
             if (buffer == null || buffer.Length == 0) return null;
             // The name field is a fixed 64-byte UTF-8 buffer and is cut at the first NUL. A buffer
             // that starts with NUL, or an empty name, yields null.
@@ -433,54 +432,54 @@ namespace FFXIV_ACT_Plugin.Memory
             if (newCharacter.Name.Length == 0) return null;
 
             // OwnerID
-            newCharacter.OwnerID = ReadMemory.Instance.ReadUInt32(IntPtr.Add(currentPtr, 132));
+            newCharacter.OwnerID = ReadMemory.Instance.ReadUInt32(IntPtr.Add(CombatantPtr, 132));
             // A missing owner is stored as 0 rather than 0xE0000000.
             if (newCharacter.OwnerID == 0xE0000000) newCharacter.OwnerID = 0;
 
             // Position
             int offset = (this._config.ClientMode == FFXIVClientMode.FFXIV_64) ? 176 : 160;
-            byte[] PositionBytes = ReadMemory.Instance.ReadBytes(IntPtr.Add(currentPtr, offset), 20);
+            byte[] PositionBytes = ReadMemory.Instance.ReadBytes(IntPtr.Add(CombatantPtr, offset), 20);
             // The three floats are stored in the order X, Z, Y, so PosZ comes from byte 4 and PosY
             // from byte 8.
-            newCharacter.PosX = System.BitConverter.ToSingle(PositionBytes, 0);
-            newCharacter.PosZ = System.BitConverter.ToSingle(PositionBytes, 4);
-            newCharacter.PosY = System.BitConverter.ToSingle(PositionBytes, 8);
+            newCharacter.PosX = BitConverter.ToSingle(PositionBytes, 0);
+            newCharacter.PosZ = BitConverter.ToSingle(PositionBytes, 4);
+            newCharacter.PosY = BitConverter.ToSingle(PositionBytes, 8);
 
             // Job
             offset = (this._config.ClientMode == FFXIVClientMode.FFXIV_64) ? 5184 : 4504;
-            byte[] JobBytes = ReadMemory.Instance.ReadBytes(IntPtr.Add(currentPtr, offset), 78);
+            byte[] JobBytes = ReadMemory.Instance.ReadBytes(IntPtr.Add(CombatantPtr, offset), 78);
             // A short read of the job block leaves job, level, HP, MP, TP, GP and CP at their
             // defaults.
             if (JobBytes != null && JobBytes.Length == 78)
             {
                 newCharacter.Job = JobBytes[0];
                 newCharacter.Level = JobBytes[1];
-                newCharacter.CurrentHP = (int)System.BitConverter.ToInt32(JobBytes, 8);
-                newCharacter.MaxHP = (int)System.BitConverter.ToInt32(JobBytes, 12);
-                newCharacter.CurrentMP = (int)System.BitConverter.ToInt32(JobBytes, 16);
-                newCharacter.MaxMP = (int)System.BitConverter.ToInt32(JobBytes, 20);
-                newCharacter.CurrentTP = (int)System.BitConverter.ToInt16(JobBytes, 24);
+                newCharacter.CurrentHP = BitConverter.ToInt32(JobBytes, 8);
+                newCharacter.MaxHP = BitConverter.ToInt32(JobBytes, 12);
+                newCharacter.CurrentMP = BitConverter.ToInt32(JobBytes, 16);
+                newCharacter.MaxMP = BitConverter.ToInt32(JobBytes, 20);
+                newCharacter.CurrentTP = BitConverter.ToInt16(JobBytes, 24);
                 // TP is a signed 16-bit value clamped to 0..1000 regardless of what memory holds.
                 newCharacter.MaxTP = 1000;
                 if (newCharacter.CurrentTP < 0) newCharacter.CurrentTP = 0;
                 else if (newCharacter.CurrentTP > newCharacter.MaxTP) newCharacter.CurrentTP = newCharacter.MaxTP;
-                newCharacter.CurrentGP = (int)System.BitConverter.ToInt16(JobBytes, 26);
-                newCharacter.MaxGP = (int)System.BitConverter.ToInt16(JobBytes, 28);
-                newCharacter.CurrentCP = (int)System.BitConverter.ToInt16(JobBytes, 30);
-                newCharacter.MaxCP = (int)System.BitConverter.ToInt16(JobBytes, 32);
+                newCharacter.CurrentGP = BitConverter.ToInt16(JobBytes, 26);
+                newCharacter.MaxGP = BitConverter.ToInt16(JobBytes, 28);
+                newCharacter.CurrentCP = BitConverter.ToInt16(JobBytes, 30);
+                newCharacter.MaxCP = BitConverter.ToInt16(JobBytes, 32);
             }
 
             // Casting
             offset = (this._config.ClientMode == FFXIVClientMode.FFXIV_64) ? 6608 : 5632;
-            byte[] castingBytes = ReadMemory.Instance.ReadBytes(IntPtr.Add(currentPtr, offset), 32 * 2);
+            byte[] castingBytes = ReadMemory.Instance.ReadBytes(IntPtr.Add(CombatantPtr, offset), 32 * 2);
             if (castingBytes != null && castingBytes.Length == 32 * 2)
             {
                 // Casting counts only when both leading bytes are 1.
                 newCharacter.IsCasting = (castingBytes[0] == 1 && castingBytes[1] == 1);
-                newCharacter.CastBuffID = (int)System.BitConverter.ToInt32(castingBytes, 4);
-                newCharacter.CastTargetID = (uint)System.BitConverter.ToUInt32(castingBytes, 16);
-                newCharacter.CastDurationCurrent = (float)System.BitConverter.ToSingle(castingBytes, 52);
-                newCharacter.CastDurationMax = (float)System.BitConverter.ToSingle(castingBytes, 56);
+                newCharacter.CastBuffID = BitConverter.ToInt32(castingBytes, 4);
+                newCharacter.CastTargetID = BitConverter.ToUInt32(castingBytes, 16);
+                newCharacter.CastDurationCurrent = BitConverter.ToSingle(castingBytes, 52);
+                newCharacter.CastDurationMax = BitConverter.ToSingle(castingBytes, 56);
             }
 
             return newCharacter;
@@ -493,7 +492,7 @@ namespace FFXIV_ACT_Plugin.Memory
             int offset = (this._config.ClientMode == FFXIVClientMode.FFXIV_64) ? 6224 : 5256;
             foreach (Combatant combatant in Combatants)
             {
-                byte[] pBytes = ReadMemory.Instance.ReadBytes(IntPtr.Add(combatant.Pointer, offset), 30 * 12);
+                byte[] pBytes = ReadMemory.Instance.ReadBytes(IntPtr.Add(combatant.Pointer, offset), c_MaxEffectCount * 12);
                 if (pBytes == null || pBytes.Length == 0) continue;
 
                 for (int i = 0; i < c_MaxEffectCount; i++)
@@ -503,10 +502,10 @@ namespace FFXIV_ACT_Plugin.Memory
                     effect.TargetID = effect.Target.ID;
                     effect.TargetName = effect.Target.Name;
                     // Format = [ID][Param][Duration][Source]
-                    effect.SkillID = (ushort)System.BitConverter.ToUInt16(pBytes, i * 12);
-                    effect.Unknown1 = (ushort)System.BitConverter.ToUInt16(pBytes, (i * 12) + 2);
-                    effect.Timer = System.BitConverter.ToSingle(pBytes, (i * 12) + 4);
-                    effect.ActorID = System.BitConverter.ToUInt32(pBytes, (i * 12) + 8);
+                    effect.SkillID = BitConverter.ToUInt16(pBytes, i * 12);
+                    effect.Unknown1 = BitConverter.ToUInt16(pBytes, (i * 12) + 2);
+                    effect.Timer = BitConverter.ToSingle(pBytes, (i * 12) + 4);
+                    effect.ActorID = BitConverter.ToUInt32(pBytes, (i * 12) + 8);
                     if (effect.ActorID == 0xE0000000) effect.ActorID = 0;
                     if (effect.ActorID > 0)
                     {
@@ -526,45 +525,34 @@ namespace FFXIV_ACT_Plugin.Memory
             List<FlyingText> result = new List<FlyingText>();
             for( int i = 0; i < Combatants.Count; i++)
             {
-                // Pointer
-                IntPtr BasePtr = IntPtr.Zero;
                 // The pointer array sits at +5220 and its element count at +5224. Each element is
                 // a 4-byte pointer on this client.
-                IntPtr tempPtr = ReadMemory.Instance.ReadPointer(IntPtr.Add(Combatants[i].Pointer, 5220));
-                BasePtr = tempPtr;
-                if (tempPtr == IntPtr.Zero) continue;
+                IntPtr BasePtr = ReadMemory.Instance.ReadPointer(IntPtr.Add(Combatants[i].Pointer, 5220));
+                if (BasePtr == IntPtr.Zero) continue;
 
-                // BasePtr2 + Count
-                int basePtr2_count = ReadMemory.Instance.ReadInt32(IntPtr.Add(Combatants[i].Pointer, 5220+4));
+                // Count
+                int entryCount = ReadMemory.Instance.ReadInt32(IntPtr.Add(Combatants[i].Pointer, 5220+4));
                 // A count of 256 or more is treated as a bad read and the whole combatant is
                 // skipped.
-                if (basePtr2_count >= 256) continue;
+                if (entryCount >= 256) continue;
 
-                for (int k = 0; k < basePtr2_count; k++)
+                for (int k = 0; k < entryCount; k++)
                 {
                     // Pointer
-                    IntPtr Ptr = IntPtr.Zero;
-                    IntPtr _tempPtr2 = ReadMemory.Instance.ReadPointer(IntPtr.Add(BasePtr, k * 4));
-                    Ptr = _tempPtr2;
-                    if (_tempPtr2 == IntPtr.Zero) continue;
+                    IntPtr Ptr = ReadMemory.Instance.ReadPointer(IntPtr.Add(BasePtr, k * 4));
+                    if (Ptr == IntPtr.Zero) continue;
 
                     // Pointer2
-                    IntPtr Ptr2 = IntPtr.Zero;
-                    IntPtr bPtr2 = ReadMemory.Instance.ReadPointer(IntPtr.Add(Ptr, 4));
-                    Ptr2 = bPtr2;
-                    if (bPtr2 == IntPtr.Zero) continue;
+                    IntPtr Ptr2 = ReadMemory.Instance.ReadPointer(IntPtr.Add(Ptr, 4));
+                    if (Ptr2 == IntPtr.Zero) continue;
 
                     // Pointer3
-                    IntPtr Ptr3 = IntPtr.Zero;
-                    IntPtr cptr3 = ReadMemory.Instance.ReadPointer(IntPtr.Add(Ptr2, 0));
-                    Ptr3 = cptr3;
-                    if (cptr3 == IntPtr.Zero) continue;
+                    IntPtr Ptr3 = ReadMemory.Instance.ReadPointer(IntPtr.Add(Ptr2, 0));
+                    if (Ptr3 == IntPtr.Zero) continue;
 
                     // Value4
-                    IntPtr Ptr4 = IntPtr.Zero;
-                    IntPtr dptr4 = ReadMemory.Instance.ReadPointer(IntPtr.Add(Ptr3, 4));
-                    Ptr4 = dptr4;
-                    if (dptr4 == IntPtr.Zero) continue;
+                    IntPtr Ptr4 = ReadMemory.Instance.ReadPointer(IntPtr.Add(Ptr3, 4));
+                    if (Ptr4 == IntPtr.Zero) continue;
 
                     // Value
                     int unknown1 = ReadMemory.Instance.ReadInt32(ReadMemory.Instance.ReadPointer(IntPtr.Add(Ptr4, 0)));
@@ -609,48 +597,35 @@ namespace FFXIV_ACT_Plugin.Memory
             List<FlyingText> result = new List<FlyingText>();
             for( int i = 0; i < Combatants.Count; i++)
             {
-                // Pointer
-                IntPtr BasePtr = IntPtr.Zero;
                 // This is the 64-bit layout: the count is 8 bytes after the array pointer, the
                 // array stride is 8, and each field offset in the value block is twice the 32-bit
                 // one.
-                IntPtr tempPtr = ReadMemory.Instance.ReadPointer(IntPtr.Add(Combatants[i].Pointer, 6152));
-                BasePtr = tempPtr;
-                if (tempPtr == IntPtr.Zero) continue;
+                IntPtr BasePtr = ReadMemory.Instance.ReadPointer(IntPtr.Add(Combatants[i].Pointer, 6152));
+                if (BasePtr == IntPtr.Zero) continue;
 
-                // BasePtr2 + Count
-                int basePtr2_count = ReadMemory.Instance.ReadInt32(IntPtr.Add(Combatants[i].Pointer, 6152+8));
-                int basePtr2_count2 = ReadMemory.Instance.ReadInt32(IntPtr.Add(Combatants[i].Pointer, 6152+16));
-                int basePtr2_count3 = ReadMemory.Instance.ReadInt32(IntPtr.Add(Combatants[i].Pointer, 6152+56));
+                // Count
+                int entryCount = ReadMemory.Instance.ReadInt32(IntPtr.Add(Combatants[i].Pointer, 6152+8));
                 // A count of 256 or more is treated as a bad read and the whole combatant is
                 // skipped.
-                if (basePtr2_count >= 256) continue;
+                if (entryCount >= 256) continue;
 
-                for (int k = 0; k < basePtr2_count; k++)
+                for (int k = 0; k < entryCount; k++)
                 {
                     // Pointer
-                    IntPtr Ptr = IntPtr.Zero;
-                    IntPtr _tempPtr2 = ReadMemory.Instance.ReadPointer(IntPtr.Add(BasePtr, k * 8));
-                    Ptr = _tempPtr2;
-                    if (_tempPtr2 == IntPtr.Zero) continue;
+                    IntPtr Ptr = ReadMemory.Instance.ReadPointer(IntPtr.Add(BasePtr, k * 8));
+                    if (Ptr == IntPtr.Zero) continue;
 
                     // Pointer2
-                    IntPtr Ptr2 = IntPtr.Zero;
-                    IntPtr bPtr2 = ReadMemory.Instance.ReadPointer(IntPtr.Add(Ptr, 8));
-                    Ptr2 = bPtr2;
-                    if (bPtr2 == IntPtr.Zero) continue;
+                    IntPtr Ptr2 = ReadMemory.Instance.ReadPointer(IntPtr.Add(Ptr, 8));
+                    if (Ptr2 == IntPtr.Zero) continue;
 
                     // Pointer3
-                    IntPtr Ptr3 = IntPtr.Zero;
-                    IntPtr cptr3 = ReadMemory.Instance.ReadPointer(IntPtr.Add(Ptr2, 0));
-                    Ptr3 = cptr3;
-                    if (cptr3 == IntPtr.Zero) continue;
+                    IntPtr Ptr3 = ReadMemory.Instance.ReadPointer(IntPtr.Add(Ptr2, 0));
+                    if (Ptr3 == IntPtr.Zero) continue;
 
                     // Value4
-                    IntPtr Ptr4 = IntPtr.Zero;
-                    IntPtr dptr4 = ReadMemory.Instance.ReadPointer(IntPtr.Add(Ptr3, 8));
-                    Ptr4 = dptr4;
-                    if (dptr4 == IntPtr.Zero) continue;
+                    IntPtr Ptr4 = ReadMemory.Instance.ReadPointer(IntPtr.Add(Ptr3, 8));
+                    if (Ptr4 == IntPtr.Zero) continue;
 
                     int unknown1 = ReadMemory.Instance.ReadInt32(ReadMemory.Instance.ReadPointer(IntPtr.Add(Ptr4, 0)));
                     int type1 = ReadMemory.Instance.ReadInt32(ReadMemory.Instance.ReadPointer(IntPtr.Add(Ptr4, 8)));
@@ -691,7 +666,6 @@ namespace FFXIV_ACT_Plugin.Memory
         /// <returns>Local time, or DateTime.MinValue when unavailable</returns>
         public DateTime GetServerTime()
         {
-            IntPtr BasePtr = IntPtr.Zero;
             DateTime fallback = DateTime.MinValue;
 
             IntPtr BaseAddress = FFXIVPointers.Instance.GetPointer(FFXIVPointers.PointerType.ServerTime);
@@ -707,7 +681,7 @@ namespace FFXIV_ACT_Plugin.Memory
             int unixTimestamp = ReadMemory.Instance.ReadInt32(IntPtr.Add(BaseAddress, offset));
             // A zero timestamp, or one at or above Memory.MaxDate, yields DateTime.MinValue, and
             // callers log that value as the event time.
-            if (unixTimestamp >= (int)Memory.MaxDate || unixTimestamp == 0)
+            if (unixTimestamp >= Memory.MaxDate || unixTimestamp == 0)
             {
                 return fallback;
             }
@@ -715,11 +689,10 @@ namespace FFXIV_ACT_Plugin.Memory
             int StampCount = ReadMemory.Instance.ReadInt32(IntPtr.Add(BaseAddress, offset+4));
             // For example, 1000 seconds plus a StampCount of 250 gives Date1970 plus 1000.25
             // seconds before conversion.
-            System.DateTime result = Memory.Date1970.AddSeconds(unixTimestamp);
+            DateTime result = Memory.Date1970.AddSeconds(unixTimestamp);
             result = result.AddMilliseconds(StampCount);
 
-            fallback = result.ToLocalTime();
-            return fallback;
+            return result.ToLocalTime();
         }
 
         public int GetCurrentZoneId()
@@ -727,10 +700,10 @@ namespace FFXIV_ACT_Plugin.Memory
             int ZoneId = 0;
             IntPtr ZoneIdPtr = FFXIVPointers.Instance.GetPointer(FFXIVPointers.PointerType.ZoneID);
             if (ZoneIdPtr == IntPtr.Zero) return 0;
-            ZoneId = (int)ReadMemory.Instance.ReadInt32(ZoneIdPtr);
+            ZoneId = ReadMemory.Instance.ReadInt32(ZoneIdPtr);
             // Values above 4095 are treated as unreadable and reported as 0, which Run ignores.
             if (ZoneId > 4095) return 0;
-            return (int)ZoneId;
+            return ZoneId;
         }
 
         public List<uint> GetCurrentPartyList(out int partyCount)
@@ -760,7 +733,7 @@ namespace FFXIV_ACT_Plugin.Memory
             partyCount = PartyList[prefixLength * 24 + 28];
 
             // A zero flag byte means no party, whatever the count byte says.
-            if (PartyList[prefixLength * 24 + 20] == (byte)0)
+            if (PartyList[prefixLength * 24 + 20] == 0)
             {
                 partyCount = 0;
             }
@@ -795,22 +768,22 @@ namespace FFXIV_ACT_Plugin.Memory
             // null.
             if (PlayerPtr == IntPtr.Zero) return Player;
             byte[] PlayerBytes = ReadMemory.Instance.ReadBytes(PlayerPtr, 512);
-            Player.JobID = (int)PlayerBytes[102];
+            Player.JobID = PlayerBytes[102];
             // The six base attributes are consecutive 32-bit ints starting at byte 288.
-            Player.Str = (int)System.BitConverter.ToInt32(PlayerBytes, 288);
-            Player.Dex = (int)System.BitConverter.ToInt32(PlayerBytes, 288 + 4);
-            Player.Vit = (int)System.BitConverter.ToInt32(PlayerBytes, 288 + 8);
-            Player.Intel = (int)System.BitConverter.ToInt32(PlayerBytes, 288 + 12);
-            Player.Mnd = (int)System.BitConverter.ToInt32(PlayerBytes, 288 + 16);
-            Player.Pie = (int)System.BitConverter.ToInt32(PlayerBytes, 288 + 20);
-            Player.Attack = (int)System.BitConverter.ToInt32(PlayerBytes, 364);
-            Player.Accuracy = (int)System.BitConverter.ToInt32(PlayerBytes, 372);
-            Player.Crit = (int)System.BitConverter.ToInt32(PlayerBytes, 392);
-            Player.AttackMagicPotency = (int)System.BitConverter.ToInt32(PlayerBytes, 416);
-            Player.HealMagicPotency = (int)System.BitConverter.ToInt32(PlayerBytes, 416 + 4);
-            Player.Det = (int)System.BitConverter.ToInt32(PlayerBytes, 460);
-            Player.SkillSpeed = (int)System.BitConverter.ToInt32(PlayerBytes, 464);
-            Player.SpellSpeed = (int)System.BitConverter.ToInt32(PlayerBytes, 468);
+            Player.Str = BitConverter.ToInt32(PlayerBytes, 288);
+            Player.Dex = BitConverter.ToInt32(PlayerBytes, 288 + 4);
+            Player.Vit = BitConverter.ToInt32(PlayerBytes, 288 + 8);
+            Player.Intel = BitConverter.ToInt32(PlayerBytes, 288 + 12);
+            Player.Mnd = BitConverter.ToInt32(PlayerBytes, 288 + 16);
+            Player.Pie = BitConverter.ToInt32(PlayerBytes, 288 + 20);
+            Player.Attack = BitConverter.ToInt32(PlayerBytes, 364);
+            Player.Accuracy = BitConverter.ToInt32(PlayerBytes, 372);
+            Player.Crit = BitConverter.ToInt32(PlayerBytes, 392);
+            Player.AttackMagicPotency = BitConverter.ToInt32(PlayerBytes, 416);
+            Player.HealMagicPotency = BitConverter.ToInt32(PlayerBytes, 416 + 4);
+            Player.Det = BitConverter.ToInt32(PlayerBytes, 460);
+            Player.SkillSpeed = BitConverter.ToInt32(PlayerBytes, 464);
+            Player.SpellSpeed = BitConverter.ToInt32(PlayerBytes, 468);
             return Player;
         }
 
