@@ -79,7 +79,7 @@ namespace FFXIV_ACT_Plugin.Memory
                         break;
                     #endregion
             
-                    #region delimode: high (using Stopwatch)
+                    #region delaymode: high (using Stopwatch)
                     default:
                         MicroTimer.Instance.MicroSleepSimple(100);
                         break;
@@ -230,8 +230,8 @@ namespace FFXIV_ACT_Plugin.Memory
             {
 
                 IntPtr address = IntPtr.Add(Combatants[i].Pointer, Offset);
-                // All slots are read in one call: 30 slots of 100 bytes each, or 3000 bytes.
-                byte[] buffer = ReadMemory.Instance.ReadBytes(address, 30 * 100);
+                // All slots are read in one call, 100 bytes each.
+                byte[] buffer = ReadMemory.Instance.ReadBytes(address, c_MaxIncomingDamageCount * 100);
 
                 // A failed read skips only this combatant.
                 if (buffer == null || buffer.Length == 0) { continue; }
@@ -264,10 +264,7 @@ namespace FFXIV_ACT_Plugin.Memory
                     Array.Copy(buffer, z * 100 + 28, incAction.data, 60, 4);
                     Array.Copy(buffer, z * 100 + 32, incAction.data, 96, 4);
 
-                    for (int j = 7; j < 14; j++)
-                    {
-                        incAction.Target = Combatants[i];
-                    }
+                    incAction.Target = Combatants[i];
                     incAction.targetid = incAction.Target.ID;
                     incAction.targetname = incAction.Target.Name;
                     incAction.code1 = BitConverter.ToInt32(incAction.data, 0);
@@ -361,10 +358,7 @@ namespace FFXIV_ACT_Plugin.Memory
             Int32 milliseconds = ReadMemory.Instance.ReadInt32(IntPtr.Add(address, offsetAdjust + 4));
             // Seconds since 1970 plus milliseconds, converted to local time. For example, 3600
             // seconds and 500 ms gives 01:00:00.5 UTC on 1 Jan 1970.
-            DateTime tmp = Memory.Date1970.AddSeconds(seconds);
-            tmp = tmp.AddMilliseconds(milliseconds);
-            result = tmp.ToLocalTime();
-            return result;
+            return Memory.Date1970.AddSeconds(seconds).AddMilliseconds(milliseconds).ToLocalTime();
         }
 
 
