@@ -197,7 +197,7 @@ namespace FFXIV_ACT_Plugin.Memory
         }
         catch (Exception e)
         {
-            _plugin.LogProblematicCombatLog($"ERROR: Cannot update pointers.  {e.Message}{e.StackTrace.ToString()}");
+            _plugin.LogProblematicCombatLog($"ERROR: Cannot update pointers.  {e.Message}{e.StackTrace}");
             return;
         }
     }
@@ -294,7 +294,7 @@ namespace FFXIV_ACT_Plugin.Memory
         {
             _plugin.LogProblematicCombatLog($"Error: Unable to read pointer. {e.Message}");
         }
-        return IntPtr.Zero; ;
+        return IntPtr.Zero;
     }
 
     
@@ -324,7 +324,7 @@ namespace FFXIV_ACT_Plugin.Memory
         {
             _plugin.LogProblematicCombatLog($"Error: Unable to read signature offset. {e.Message}");
         }
-        return IntPtr.Zero; ;
+        return IntPtr.Zero;
     }
 
     /// <summary>
@@ -522,7 +522,7 @@ namespace FFXIV_ACT_Plugin.Memory
             }
             catch (Exception e)
             {
-                _plugin.LogProblematicCombatLog($"ERROR: Cannot scan pointers.  {e.Message}{e.StackTrace.ToString()}");
+                _plugin.LogProblematicCombatLog($"ERROR: Cannot scan pointers.  {e.Message}{e.StackTrace}");
                 // Rethrowing aborts the whole scan, and Initialize's handler logs the error a
                 // second time.
                 throw e;

@@ -23,7 +23,7 @@ namespace FFXIV_ACT_Plugin.Memory
             public Socket socket;
             public string ip_address;
             public WinPcapWrapper.Device device;
-            public byte[] buffer = new byte[ScanPackets.IFStateObject.NetworkDatastreamBufferSize];
+            public byte[] buffer = new byte[NetworkDatastreamBufferSize];
             public List<NetworkConnection> connections = new List<NetworkConnection>();
             public object connectionLock = new object();
         }
@@ -32,7 +32,7 @@ namespace FFXIV_ACT_Plugin.Memory
             private const int NetworkBufferMax = 102400;
             public int NetworkBufferPos = 0;
             public uint? NextTCPSequence = null;
-            public byte[] NetworkBuffer = new byte[ScanPackets.NetworkConnection.NetworkBufferMax];  //Single packets maxed out over 60kb
+            public byte[] NetworkBuffer = new byte[NetworkBufferMax];  //Single packets maxed out over 60kb
             public object NetworkBufferLock = new object();
             public DateTime LastNetworkBufferUpdate = DateTime.Now;
             public Dictionary<uint, NetworkPacket> StalePackets = new Dictionary<uint, NetworkPacket>();
@@ -148,8 +148,8 @@ namespace FFXIV_ACT_Plugin.Memory
                 // An empty NetworkIP means every local IPv4 address is captured.
                 foreach (string ip in GetNetworkInterfaces().Where(x => _config.NetworkIP == "" || x == _config.NetworkIP))
                 {
-                    _config.LogOutput.LogDebug("Listening to local IP Address: " + ip.ToString());
-                    _IFState.Add(new IFStateObject { ip_address = ip.ToString() });
+                    _config.LogOutput.LogDebug("Listening to local IP Address: " + ip);
+                    _IFState.Add(new IFStateObject { ip_address = ip });
                 }
 
                 //Pull the FFXIV network connection list.
@@ -384,7 +384,7 @@ namespace FFXIV_ACT_Plugin.Memory
             var IPHeaderLength = (byte)((byteData[0] & 0x0F) * 4);
 
             //Get the IP packet length
-            var IPPacketLength = (UInt16)IPAddress.NetworkToHostOrder((short)BitConverter.ToInt16(byteData, 2));
+            var IPPacketLength = (UInt16)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(byteData, 2));
 
             //Make sure the incoming buffer is long enough.
             if (nReceived < IPPacketLength || IPHeaderLength > IPPacketLength)
@@ -825,8 +825,8 @@ namespace FFXIV_ACT_Plugin.Memory
             //Get the message type.
             var messageType = System.BitConverter.ToUInt32(buffer, currentPos + 16);
 
-            var TargetID = (UInt32)0;
-            var ActorID = (UInt32)0;
+            uint TargetID = 0;
+            uint ActorID = 0;
             var Skill = 0;
             string fields = "";
 
@@ -1134,13 +1134,13 @@ namespace FFXIV_ACT_Plugin.Memory
                                 {
                                     // An unknown-source buff under 1 second old on this target is
                                     // taken to come from this ability.
-                                    var removeBuff = nc.Buffs.FirstOrDefault(x => x.BuffID == buffID && x.TargetID == TargetID && x.ActorID == 3758096384u
+                                    var unknownBuff = nc.Buffs.FirstOrDefault(x => x.BuffID == buffID && x.TargetID == TargetID && x.ActorID == 3758096384u
                                         //It's less than a second old.
                                         && packetDate.Subtract(x.Timestamp).TotalSeconds <= 1);
-                                    if (removeBuff == null)
+                                    if (unknownBuff == null)
                                         continue;
 
-                                    removeBuff.ActorID = ActorID;
+                                    unknownBuff.ActorID = ActorID;
                                 }
                             }
                         }
@@ -1222,12 +1222,12 @@ namespace FFXIV_ACT_Plugin.Memory
 
                                     var nc = _Combatants[id];
 
-                                    var removeBuff = nc.Buffs.FirstOrDefault(x => x.BuffID == buffID && x.ActorID == 3758096384u
+                                    var unknownBuff = nc.Buffs.FirstOrDefault(x => x.BuffID == buffID && x.ActorID == 3758096384u
                                         && packetDate.Subtract(x.Timestamp).TotalSeconds <= 1);
-                                    if (removeBuff == null)
+                                    if (unknownBuff == null)
                                         continue;
 
-                                    removeBuff.ActorID = ActorID;
+                                    unknownBuff.ActorID = ActorID;
                                 }
                             }
                         }
@@ -1295,13 +1295,13 @@ namespace FFXIV_ACT_Plugin.Memory
                             _Combatants[TargetID].LastBuffPacketID = UniqueID;
                         }
 
-                        var numberAbilities = buffer[currentPos + 56 + 2];
+                        var numberBuffs = buffer[currentPos + 56 + 2];
                         // At most three status slots fit this message; a larger count is capped so
                         // reads stay in the message.
-                        if (numberAbilities > 3)
-                            numberAbilities = 3;
+                        if (numberBuffs > 3)
+                            numberBuffs = 3;
 
-                        for (int i = 0; i < numberAbilities; i++)
+                        for (int i = 0; i < numberBuffs; i++)
                         {
                             var buffID = System.BitConverter.ToInt16(buffer, currentPos + 4 * (15 + i * 4) + 2);
 
@@ -1713,8 +1713,8 @@ namespace FFXIV_ACT_Plugin.Memory
 
         private string GetHexData(byte[] buffer, int offset)
         {
-            var test = System.BitConverter.ToUInt32(buffer, offset);
-            return (test == 0 ? "0" : test.ToString("X2"));
+            var value = System.BitConverter.ToUInt32(buffer, offset);
+            return (value == 0 ? "0" : value.ToString("X2"));
 
         }
 
@@ -1806,30 +1806,30 @@ namespace FFXIV_ACT_Plugin.Memory
 
         private void UpdateFFXIVConnectionList()
         {
-            List<FFXIVConnection> tmp = GetFFXIVServerIPList();
+            List<FFXIVConnection> connections = GetFFXIVServerIPList();
 
             //Log any new connections of the game.
-            if (tmp != null)
+            if (connections != null)
             {
-                for (int i = 0; i < tmp.Count; i++)
+                for (int i = 0; i < connections.Count; i++)
                 {
                     bool found = false;
 
                     for (int j = 0; j < _FFXIVConnectionList.Count; j++)
-                        if (tmp[i].Equals(_FFXIVConnectionList[j]))
+                        if (connections[i].Equals(_FFXIVConnectionList[j]))
                         {
                             found = true;
                             break;
                         }
 
                     if (!found)
-                        _config.LogOutput.LogDebug("FFXIV Connection Found: " + tmp[i].ToString());
+                        _config.LogOutput.LogDebug("FFXIV Connection Found: " + connections[i].ToString());
                 }
             }
 
             // The firewall is checked once, when the first game connection is found.
-            bool firstConnection = !_FFXIVConnectionList.Any() && tmp != null && tmp.Any();
-            _FFXIVConnectionList = tmp;
+            bool firstConnection = !_FFXIVConnectionList.Any() && connections != null && connections.Any();
+            _FFXIVConnectionList = connections;
             if (firstConnection)
                 ValidateNetworkAccess();
 
