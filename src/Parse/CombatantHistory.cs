@@ -231,10 +231,10 @@ namespace FFXIV_ACT_Plugin.Parse
         public bool IsClericStanceUp(Combatant actor, DateTime timestamp)
         {
             bool IsClericStanceUp = false;
-            // Only jobs 0x06, 0x18 and 0x1c are checked, for buff 145 on themselves.
+            // Only jobs 0x06, 0x18 and 0x1c are checked, for Cleric Stance on themselves.
             if ((actor != null) && ((actor.jobid == 0x06) || (actor.jobid == 0x18) || (actor.jobid == 0x1c)))
             {
-                if (_settings.BuffHistory.GetBuffForCombatant(actor.id, actor.id, timestamp, 145).Any())
+                if (_settings.BuffHistory.GetBuffForCombatant(actor.id, actor.id, timestamp, c_BuffIDClericStance).Any())
                     IsClericStanceUp = true;
             }
             return IsClericStanceUp;
@@ -244,7 +244,7 @@ namespace FFXIV_ACT_Plugin.Parse
             bool IsKassatsuUp = false;
             if ((actor != null) && (actor.jobid == 0x1e) && (new int[] { 0x8da, 0x8db, 0x8dc, 0x8df, 0x8de }.Contains(SkillID)))
             {
-                if (_settings.BuffHistory.GetBuffForCombatant(actor.id, actor.id, timestamp, Abilities.c_BuffIDKassatsu).Any())
+                if (_settings.BuffHistory.GetBuffForCombatant(actor.id, actor.id, timestamp, c_BuffIDKassatsu).Any())
                     IsKassatsuUp = true;
             }
             return IsKassatsuUp;
@@ -307,16 +307,16 @@ namespace FFXIV_ACT_Plugin.Parse
             }
             if ((entry.skill != null) && (entry.skill.damage != null) && (entry.skill.damage.potency > 0))
             {
-                // Skills 0x62 and 0x35 are left out of crit sampling, and so are Kassatsu-affected
+                // Straight Shot and Bootshine are left out of crit sampling, and so are Kassatsu-affected
                 // skills, which IsKassatsuUp checks for job 0x1e using the Kassatsu buff.
-                if ((entry.SkillID != 0x62) && (entry.SkillID != 0x35) && (!IsKassatsuUp(entry.Actor, entry.Timestamp, entry.SkillID)))
+                if ((entry.SkillID != c_SkillIDStraightShot) && (entry.SkillID != c_SkillIDBootshine) && (!IsKassatsuUp(entry.Actor, entry.Timestamp, entry.SkillID)))
                 {
                     decimal CritRateBuff = _settings.BuffHistory.GetPlayerCritBuffPercent(entry.Timestamp, entry.ActorID);
                     entry.Actor.UpdateCriticalRate(entry.IsCritical, false, CritRateBuff);
                 }
                 bool IsClericStanceUp = this.IsClericStanceUp(entry.Actor, entry.Timestamp);
-                // Skills 0x5c, 0x5f and 0x1d are not used to learn base damage.
-                if ((entry.SkillID != 0x5c) && (entry.SkillID != 0x5f) && (entry.SkillID != 0x1d))
+                // Jump, Spineshatter Dive and Spirits Within are not used to learn base damage.
+                if ((entry.SkillID != c_SkillIDJump) && (entry.SkillID != c_SkillIDSpineshatterDive) && (entry.SkillID != c_SkillIDSpiritsWithin))
                 {
                     entry.damagePotencyMultiplier = CalculatePotencyMultiplier(entry.amount, entry.amount2, entry.IsCritical, entry.skill, entry.Actor, entry.Target, entry.Timestamp, entry.BuffTimeOffset, entry.ZoneID);
                     if (entry.damagePotencyMultiplier > 0)
@@ -343,7 +343,7 @@ namespace FFXIV_ACT_Plugin.Parse
 
         /// <summary>
         /// Turns a logged hit back into an estimate of its amount with the crit and buffs removed.
-        /// It returns 0 when there is no skill, for skill 181, or when no base potency can be
+        /// It returns 0 when there is no skill, for Fester, or when no base potency can be
         /// found, and callers treat 0 as a value to skip.
         /// </summary>
         private Decimal CalculatePotencyMultiplier(long amount1, int amount2, bool IsCritical, Ability Skill, Combatant actor, Combatant target, DateTime timestamp, int SecondsOffset, int ZoneID)
@@ -353,18 +353,18 @@ namespace FFXIV_ACT_Plugin.Parse
 
             if (Skill == null)
                 return 0;
-            if (Skill.id == 181)
+            if (Skill.id == c_SkillIDAFester)
                 return 0;
             // Crits are taken as 1.5x. For example, a 3000 crit counts as 2000.
             if (IsCritical)
                 DmgAmnt /= 1.5M;
-            // A nonzero amount2 selects the combo potency. For skill 0x58 only, an amount2 above
+            // A nonzero amount2 selects the combo potency. For Chaos Thrust only, an amount2 above
             // 50 also adds 50 potency.
             if (amount2 != 0)
             {
                 if (Skill.damage != null)
                 {
-                    if (Skill.id == 0x58 && amount2 > 50)
+                    if (Skill.id == c_SkillIDChaosThrust && amount2 > 50)
                         BasePtcy = Skill.damage.combopotency + 50;
                     else
                         BasePtcy = Skill.damage.combopotency;
@@ -376,9 +376,9 @@ namespace FFXIV_ACT_Plugin.Parse
             {
                 if (Skill.damage != null)
                 {
-                    // Below level 48, skill 0x8ce uses a fixed 60 potency instead of its table
+                    // Below level 48, Death Blossom uses a fixed 60 potency instead of its table
                     // value.
-                    if (Skill.id == 0x8ce && actor != null && actor.level < 48)
+                    if (Skill.id == c_SkillIDDeathBlossom && actor != null && actor.level < 48)
                         BasePtcy = 60;
                     else
                         BasePtcy = Skill.damage.potency;
@@ -415,15 +415,15 @@ namespace FFXIV_ACT_Plugin.Parse
             // returned twice is counted once.
             var CurrentBuffs = _settings.BuffHistory.GetEffectBuffsForCombatants(actor == null ? 0 : actor.id, target == null ? 0 : target.id, timestamp, SecondsOffset).Select(x => new { actor = x.Actor, x.target, targetid = x.TargetID, x.buff, x.buffstacks, timestamp = x.Timestamp }).Distinct().ToList();
 
-            // For skills in the ignore list, buff 91 is dropped. Otherwise, if buff 92 is present,
-            // both 91 and 92 are dropped, so neither is divided out of the hit.
+            // For skills in the ignore list, Defiance is dropped. Otherwise, if Unchained is
+            // present, both are dropped, so neither is divided out of the hit.
             if (skill != null && Instance.GetIgnoreDefianceNames().Contains(skill.id))
             {
-                CurrentBuffs = CurrentBuffs.Where(x => x.buff.id != 91).ToList();
+                CurrentBuffs = CurrentBuffs.Where(x => x.buff.id != c_BuffIDDefiance).ToList();
             }
-            else if (CurrentBuffs.Any(x => x.buff.id == 92))
+            else if (CurrentBuffs.Any(x => x.buff.id == c_BuffIDUnchained))
             {
-                CurrentBuffs = CurrentBuffs.Where(x => x.buff.id != 91 && x.buff.id != 92).ToList();
+                CurrentBuffs = CurrentBuffs.Where(x => x.buff.id != c_BuffIDDefiance && x.buff.id != c_BuffIDUnchained).ToList();
             }
 
 
@@ -434,8 +434,8 @@ namespace FFXIV_ACT_Plugin.Parse
                             // zone-specific entry replaces the generic one. Caster-side types
                             // count only when the buff sits on the actor, and receive and
                             // resistance types only when it sits on the target. Stacks default to
-                            // 1, and buff 140 counts as 2 stacks when IsDoubleFoeRequium says so.
-                            foreach (var effect in from x in CurrentBuffs from y in x.buff.effects.Where(y => (!y.limitto.Any() || y.limitto.Contains(skillname.ToLower())) && (y.limitto_zoneid == zoneid || (y.limitto_zoneid == 0 && !x.buff.effects.Any(z => z.limitto_zoneid == zoneid))) && (y.type == EffectType.EchoBuff || (actor != null && x.targetid == actor.id && y.type == EffectType.HealCastMultiplier) || (target != null && x.targetid == target.id && y.type == EffectType.HealReceiveMultiplier) || (actor != null && x.targetid == actor.id && y.type == EffectType.AddPotency) || (actor != null && x.targetid == actor.id && y.type == EffectType.ReplacePotency) || (actor != null && x.targetid == actor.id && y.type == EffectType.DamageMultiplier) || (target != null && x.targetid == target.id && y.type == EffectType.DamageReceiveMultiplier) || (target != null && x.targetid == target.id && y.type == EffectType.ResistanceMultiplier))) select new { actorjobid = x.actor != null ? x.actor.jobid : 0, effect = y, buff = x.buff, buffstacks = (x.buff.id == 140 && this._settings.BuffHistory.IsDoubleFoeRequium(x.actor, x.timestamp)) ? 2 : (x.buffstacks > 0 ? x.buffstacks : 1) })
+                            // 1, and Foe Requiem counts as 2 stacks when IsDoubleFoeRequium says so.
+                            foreach (var effect in from x in CurrentBuffs from y in x.buff.effects.Where(y => (!y.limitto.Any() || y.limitto.Contains(skillname.ToLower())) && (y.limitto_zoneid == zoneid || (y.limitto_zoneid == 0 && !x.buff.effects.Any(z => z.limitto_zoneid == zoneid))) && (y.type == EffectType.EchoBuff || (actor != null && x.targetid == actor.id && y.type == EffectType.HealCastMultiplier) || (target != null && x.targetid == target.id && y.type == EffectType.HealReceiveMultiplier) || (actor != null && x.targetid == actor.id && y.type == EffectType.AddPotency) || (actor != null && x.targetid == actor.id && y.type == EffectType.ReplacePotency) || (actor != null && x.targetid == actor.id && y.type == EffectType.DamageMultiplier) || (target != null && x.targetid == target.id && y.type == EffectType.DamageReceiveMultiplier) || (target != null && x.targetid == target.id && y.type == EffectType.ResistanceMultiplier))) select new { actorjobid = x.actor != null ? x.actor.jobid : 0, effect = y, buff = x.buff, buffstacks = (x.buff.id == c_BuffIDFoeRequiem && this._settings.BuffHistory.IsDoubleFoeRequium(x.actor, x.timestamp)) ? 2 : (x.buffstacks > 0 ? x.buffstacks : 1) })
                             {
                                 if (effect.effect.type == EffectType.AddPotency)
                                     newPotency += effect.effect.amount;
@@ -443,11 +443,11 @@ namespace FFXIV_ACT_Plugin.Parse
                                     newPotency = effect.effect.amount;
                                 else if (swingtype == SwingTypeEnum.Ability && effect.effect.type == EffectType.DamageMultiplier && ((effect.effect.limitto_damagetype == DamageType.Unknown || Instance.GetDamageTypeForSkill(skill, actor) == effect.effect.limitto_damagetype || (skill != null && skill.damage != null && effect.effect.limitto_damagetype == DamageType.Physical && (Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Blunt || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Piercing || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Slashing || Instance.GetDamageTypeForSkill(skill, actor) == DamageType.Physical)) || (proc != null && proc.damagetype == effect.effect.limitto_damagetype))))
                                 {
-                                    // Buff 117 gives a flat 1.1 unless the actor has job 22 at
+                                    // Blood for Blood gives a flat 1.1 unless the actor has job 22 at
                                     // level 44 or above, where its listed amount times stacks is
                                     // used. This reads actor.jobid, so it relies on actor being
                                     // non-null whenever a caster-side effect matched.
-                                    if (effect.buff.id == 117 && (actor.jobid != 22 || actor.level < 44))
+                                    if (effect.buff.id == c_BuffIDBloodForBlood && (actor.jobid != 22 || actor.level < 44))
                                         finalMult *= (Decimal)1.1;
                                     else
                                         finalMult *= (Decimal)1 + effect.effect.amount * effect.buffstacks / 100;
@@ -466,14 +466,14 @@ namespace FFXIV_ACT_Plugin.Parse
                                 }
                                 else if (swingtype == SwingTypeEnum.Healing && (effect.effect.type == EffectType.HealCastMultiplier || effect.effect.type == EffectType.HealReceiveMultiplier))
                                 {
-                                    // For heals, buff 117 gives a flat 1.1 unless the actor has
-                                    // job 22. Buff 102 gives a flat 1.05 when the buff's source is
+                                    // For heals, Blood for Blood gives a flat 1.1 unless the actor has
+                                    // job 22. Mantra gives a flat 1.05 when the buff's source is
                                     // neither job 20 nor job 2. Otherwise the heal uses amount
                                     // times stacks. For example, amount 10 with 2 stacks gives
                                     // 1.20.
-                                    if (effect.buff.id == 117 && actor.jobid != 22)
+                                    if (effect.buff.id == c_BuffIDBloodForBlood && actor.jobid != 22)
                                         finalMult *= (Decimal)1.1;
-                                    else if (effect.buff.id == 102 && effect.actorjobid != 20 && effect.actorjobid != 2)
+                                    else if (effect.buff.id == c_BuffIDMantra && effect.actorjobid != 20 && effect.actorjobid != 2)
                                         finalMult *= (Decimal)1.05;
                                     else
                                         finalMult *= (Decimal)1 + effect.effect.amount * effect.buffstacks / 100;

@@ -99,9 +99,9 @@ public class LogParseBuff : SubsystemBase
         {
             // The duration field wins when it parses above zero, then the buff's listed duration,
             // then 9999 seconds for an effect with no known length.
-            if (double.TryParse(data[7], NumberStyles.Float, CultureInfo.InvariantCulture, out var num) && num > 0.0)
+            if (double.TryParse(data[7], NumberStyles.Float, CultureInfo.InvariantCulture, out var duration) && duration > 0.0)
             {
-                entry.Duration = num;
+                entry.Duration = duration;
             }
             else if (entry.buff != null && entry.buff.duration > 0)
             {
@@ -133,11 +133,11 @@ public class LogParseBuff : SubsystemBase
                         return;
                     }
 
-                    // num is still 0 here when parsing failed, so a bad duration field never
+                    // duration is still 0 here when parsing failed, so a bad duration field never
                     // overwrites the existing one.
-                    if (num > 0.0)
+                    if (duration > 0.0)
                     {
-                        buffForCombatant[0].Duration = num;
+                        buffForCombatant[0].Duration = duration;
                         buffForCombatant[0].Timestamp = entry.Timestamp;
                     }
 
@@ -176,7 +176,7 @@ public class LogParseBuff : SubsystemBase
     {
         if (!_settings.DisableDamageShield && entry.buff != null && entry.buff.damageshield)
         {
-            if (entry.buff.id == 151)
+            if (entry.buff.id == Abilities.c_BuffIDStoneskin)
             {
                 if (entry.Actor != null && entry.Target != null)
                 {
@@ -187,7 +187,7 @@ public class LogParseBuff : SubsystemBase
 
                 entry.DamageType = "DamageShield";
             }
-            else if (entry.buff.id == 726 || entry.buff.id == 727)
+            else if (entry.buff.id == Abilities.c_BuffIDDivineVeil1 || entry.buff.id == Abilities.c_BuffIDDivineVeil2)
             {
                 if (entry.Actor != null)
                 {
@@ -201,19 +201,19 @@ public class LogParseBuff : SubsystemBase
             else
             {
                 // Other shields copy the amount of the matching heal, scaled by a per-skill
-                // factor, for example a 1000 heal from skill 3595 gives 1700.
+                // factor, for example a 1000 heal from Aspected Benefic gives 1700.
                 var healEntryForDamageShield = _settings.SkillHistory.GetHealEntryForDamageShield(entry.TargetID, entry.ActorID);
                 if (healEntryForDamageShield != null)
                 {
-                    if (healEntryForDamageShield.skill != null && healEntryForDamageShield.SkillID == 185 && healEntryForDamageShield.IsCritical)
+                    if (healEntryForDamageShield.skill != null && healEntryForDamageShield.SkillID == Abilities.c_SkillIDAdloquium && healEntryForDamageShield.IsCritical)
                     {
-                        entry.amount = (int)((decimal)healEntryForDamageShield.amount * 2m / decimal.One);
+                        entry.amount = (int)((decimal)healEntryForDamageShield.amount * 2m);
                     }
-                    else if (healEntryForDamageShield.skill != null && healEntryForDamageShield.SkillID == 3595)
+                    else if (healEntryForDamageShield.skill != null && healEntryForDamageShield.SkillID == Abilities.c_SkillIDAspectedBenefic)
                     {
                         entry.amount = (int)((decimal)healEntryForDamageShield.amount * 1.7m);
                     }
-                    else if (healEntryForDamageShield.skill != null && healEntryForDamageShield.SkillID == 3601)
+                    else if (healEntryForDamageShield.skill != null && healEntryForDamageShield.SkillID == Abilities.c_SkillIDAspectedHelios)
                     {
                         entry.amount = (int)((decimal)healEntryForDamageShield.amount * 1.5m);
                     }
