@@ -109,8 +109,7 @@ namespace FFXIV_ACT_Plugin.Memory
                                 // Multiple messages may be required if new HP is far lower than the current HP.
                                 for (; oldHPPercent - 1 >= (newHPPercent <= 0 ? 0 : newHPPercent); --oldHPPercent)
                                 {
-                                    // "13" is already two digits, so PadLeft leaves it unchanged.
-                                    string line = 13.ToString().PadLeft(2, '0')
+                                    string line = ((int)MessageType.CombatantHP).ToString().PadLeft(2, '0')
                                         + "|" + serverTime.ToString("O") + "|" + combatant.Name + " HP at " + 
                                         (oldHPPercent - 1).ToString() + "%.";
                                     ACTWrapper.ParseRawLogLine(false, serverTime, line);
@@ -118,7 +117,7 @@ namespace FFXIV_ACT_Plugin.Memory
                             }
                             else if ((oldHPPercent != newHPPercent) && (newHPPercent > 0))
                             {
-                                string line = 13.ToString().PadLeft(2, '0')
+                                string line = ((int)MessageType.CombatantHP).ToString().PadLeft(2, '0')
                                     + "|" + serverTime.ToString("O") + "|" + combatant.Name + " HP at " + 
                                     (newHPPercent).ToString() + "%.";
                                 ACTWrapper.ParseRawLogLine(false, serverTime, line);

@@ -140,13 +140,13 @@ namespace FFXIV_ACT_Plugin.Overlays
         {
             const int nChars = 256;
             IntPtr hwnd = NativeMethods.GetForegroundWindow();
-            StringBuilder Buff = new StringBuilder(nChars);
+            StringBuilder title = new StringBuilder(nChars);
 
             // GetWindowText returns the copied character count, and 0 means no title or failure.
             // Titles longer than 255 characters are cut.
-            if (NativeMethods.GetWindowText(hwnd, Buff, nChars) > 0)
+            if (NativeMethods.GetWindowText(hwnd, title, nChars) > 0)
             {
-                return Buff.ToString();
+                return title.ToString();
             }
             return null;
         }
@@ -164,7 +164,7 @@ namespace FFXIV_ACT_Plugin.Overlays
             // the longer game title.
             if (activeWindow.StartsWith("Advanced Combat Tracker") ||
                 activeWindow.StartsWith("*Combat* Advanced Combat Tracker") ||
-                activeWindow.StartsWith("ACT FFXIV Overlay") ||
+                activeWindow.StartsWith(OverlayUnit.c_Title) ||
                 activeWindow.StartsWith("FINAL FANTASY XIV: A Realm Reborn") ||
                 activeWindow.StartsWith("FINAL FANTASY XIV") ||
                 activeWindow.StartsWith("Spell Timers") ||

@@ -303,7 +303,7 @@ namespace FFXIV_ACT_Plugin.Resources
         /// </summary>
         private SortedDictionary<string, Ability> GetAbilityListFromXml(IEnumerable<XElement> lstElements)
         {
-            SortedDictionary<string, Ability> lstAbilities = new SortedDictionary<string, Ability>(lstElements.Cast<XElement>().Select(x => new Ability()
+            SortedDictionary<string, Ability> lstAbilities = new SortedDictionary<string, Ability>(lstElements.Select(x => new Ability()
             {
                 id = x.Attribute("id") != null ? Convert.ToInt32(x.Attribute("id").Value, 16) : 0,
                 englishname = x.Attribute("name").Value.ToLower(),
@@ -428,7 +428,7 @@ namespace FFXIV_ACT_Plugin.Resources
         /// <summary>
         /// Like GetAbilityBySelfBuffName but matches buffs of any target type.
         /// </summary>
-        public Ability GetAbilityByBuffName2(string name)
+        public Ability GetAbilityByBuffName(string name)
         {
             if (_Abilities == null) return null;    //if ability list is not built, just return
             return _Abilities.Where(x => x.Value.buffs.Any(y => (y.name == name))).Select(x => x.Value).FirstOrDefault();
