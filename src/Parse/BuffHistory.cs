@@ -75,7 +75,7 @@ namespace FFXIV_ACT_Plugin.Parse
         }
 
         /// <summary>Whether Battle Voice was up on the bard, doubling Foe Requiem.</summary>
-        public bool IsDoubleFoeRequium(Combatant actor, DateTime timestamp)
+        public bool IsDoubleFoeRequiem(Combatant actor, DateTime timestamp)
         {
             return actor != null && GetBuffForCombatant(actor.id, actor.id, timestamp, Abilities.c_BuffIDBattleVoice).Any();
         }

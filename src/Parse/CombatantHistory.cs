@@ -417,7 +417,7 @@ namespace FFXIV_ACT_Plugin.Parse
 
             // For skills in the ignore list, Defiance is dropped. Otherwise, if Unchained is
             // present, both are dropped, so neither is divided out of the hit.
-            if (skill != null && Instance.GetIgnoreDefianceNames().Contains(skill.id))
+            if (skill != null && Instance.GetIgnoreDefianceSkillIDs().Contains(skill.id))
             {
                 CurrentBuffs = CurrentBuffs.Where(x => x.buff.id != c_BuffIDDefiance).ToList();
             }
@@ -434,8 +434,8 @@ namespace FFXIV_ACT_Plugin.Parse
                             // zone-specific entry replaces the generic one. Caster-side types
                             // count only when the buff sits on the actor, and receive and
                             // resistance types only when it sits on the target. Stacks default to
-                            // 1, and Foe Requiem counts as 2 stacks when IsDoubleFoeRequium says so.
-                            foreach (var effect in from x in CurrentBuffs from y in x.buff.effects.Where(y => (!y.limitto.Any() || y.limitto.Contains(skillname.ToLower())) && (y.limitto_zoneid == zoneid || (y.limitto_zoneid == 0 && !x.buff.effects.Any(z => z.limitto_zoneid == zoneid))) && (y.type == EffectType.EchoBuff || (actor != null && x.targetid == actor.id && y.type == EffectType.HealCastMultiplier) || (target != null && x.targetid == target.id && y.type == EffectType.HealReceiveMultiplier) || (actor != null && x.targetid == actor.id && y.type == EffectType.AddPotency) || (actor != null && x.targetid == actor.id && y.type == EffectType.ReplacePotency) || (actor != null && x.targetid == actor.id && y.type == EffectType.DamageMultiplier) || (target != null && x.targetid == target.id && y.type == EffectType.DamageReceiveMultiplier) || (target != null && x.targetid == target.id && y.type == EffectType.ResistanceMultiplier))) select new { actorjobid = x.actor != null ? x.actor.jobid : 0, effect = y, buff = x.buff, buffstacks = (x.buff.id == c_BuffIDFoeRequiem && this._settings.BuffHistory.IsDoubleFoeRequium(x.actor, x.timestamp)) ? 2 : (x.buffstacks > 0 ? x.buffstacks : 1) })
+                            // 1, and Foe Requiem counts as 2 stacks when IsDoubleFoeRequiem says so.
+                            foreach (var effect in from x in CurrentBuffs from y in x.buff.effects.Where(y => (!y.limitto.Any() || y.limitto.Contains(skillname.ToLower())) && (y.limitto_zoneid == zoneid || (y.limitto_zoneid == 0 && !x.buff.effects.Any(z => z.limitto_zoneid == zoneid))) && (y.type == EffectType.EchoBuff || (actor != null && x.targetid == actor.id && y.type == EffectType.HealCastMultiplier) || (target != null && x.targetid == target.id && y.type == EffectType.HealReceiveMultiplier) || (actor != null && x.targetid == actor.id && y.type == EffectType.AddPotency) || (actor != null && x.targetid == actor.id && y.type == EffectType.ReplacePotency) || (actor != null && x.targetid == actor.id && y.type == EffectType.DamageMultiplier) || (target != null && x.targetid == target.id && y.type == EffectType.DamageReceiveMultiplier) || (target != null && x.targetid == target.id && y.type == EffectType.ResistanceMultiplier))) select new { actorjobid = x.actor != null ? x.actor.jobid : 0, effect = y, buff = x.buff, buffstacks = (x.buff.id == c_BuffIDFoeRequiem && this._settings.BuffHistory.IsDoubleFoeRequiem(x.actor, x.timestamp)) ? 2 : (x.buffstacks > 0 ? x.buffstacks : 1) })
                             {
                                 if (effect.effect.type == EffectType.AddPotency)
                                     newPotency += effect.effect.amount;

@@ -448,7 +448,7 @@ namespace FFXIV_ACT_Plugin.Resources
             }
             return ability;
         }
-        public IList<int> GetIgnoreDefianceNames()
+        public IList<int> GetIgnoreDefianceSkillIDs()
         {
             //Features that use defiance as a mechanic
             return new List<int>() { 49, 51 };
