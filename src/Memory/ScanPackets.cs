@@ -1016,7 +1016,7 @@ namespace FFXIV_ACT_Plugin.Memory
 
                                 fields = buffID.ToString("X2").ToLower() + "|";
                                 fields += StringHelper.ToProperCase(BuffList.Instance.GetBuffNameByID(buffID)) + "|";
-                                fields += 0.ToString("0.00") + "|";
+                                fields += 0.ToString("0.00", CultureInfo.InvariantCulture) + "|";
                                 fields += ActorID.ToString("X4") + "|";
                                 if (ncActor != null)
                                     fields += StringHelper.ToProperCase(ncActor.Name);
@@ -1519,7 +1519,7 @@ namespace FFXIV_ACT_Plugin.Memory
 
                                 fields = buff.BuffID.ToString("X2").ToLower() + "|";
                                 fields += StringHelper.ToProperCase(BuffList.Instance.GetBuffNameByID(buff.BuffID)) + "|";
-                                fields += 0.ToString("0.00") + "|";
+                                fields += 0.ToString("0.00", CultureInfo.InvariantCulture) + "|";
                                 fields += buff.ActorID.ToString("X4") + "|";
                                 if (ncActor != null)
                                     fields += StringHelper.ToProperCase(ncActor.Name);
@@ -1570,7 +1570,7 @@ namespace FFXIV_ACT_Plugin.Memory
 
                                     fields = buff.BuffID.ToString("X2").ToLower() + "|";
                                     fields += StringHelper.ToProperCase(BuffList.Instance.GetBuffNameByID(buff.BuffID)) + "|";
-                                    fields += buff.Duration.ToString("0.00") + "|";
+                                    fields += buff.Duration.ToString("0.00", CultureInfo.InvariantCulture) + "|";
                                     fields += buff.ActorID.ToString("X4") + "|";
                                     if (ncActor != null)
                                         fields += StringHelper.ToProperCase(ncActor.Name);
